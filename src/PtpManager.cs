@@ -1,0 +1,946 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+using Agilent.TMFramework.Connectivity;
+
+namespace Agilent.TMFramework.Lxi.Timing
+{
+    /// <summary>
+    /// Event notification handler.
+    /// </summary>
+    /// <param name="sender">The object sending the notification.</param>
+    /// <param name="args">The arguments associated with the notification.</param>
+    public delegate void MessageReceivedEventHandler(Object sender, MessageReceivedEventArgs args);
+
+    /// <summary>
+    /// This class monitors PTP time services, maintains a list of active clocks,
+    /// and provides methods for finding clocks and synchronization state.
+    /// </summary>
+    public partial class PtpManager : IDisposable
+    {
+        /// <summary>
+        /// Native protocol manager. It is released by FreeProtocolManager and set to null
+        /// afterwards, so Dispose and the finalizer can both run without deleting it twice.
+        /// </summary>
+        private unsafe PtpProtocolManager* m_protocolManager;
+        private List<PtpClock> m_clocks;
+        private UInt32 m_managementMessageQueryTimeout;
+        
+        /// <summary>
+        /// Read and written under m_lastResponseTimeoutSync.
+        /// </summary>
+        private int m_lastResponseTimeout;
+        private Object m_lastResponseTimeoutSync;
+        private bool m_addNewClocks;
+        private bool m_captureClockHistory;
+        private String m_adapterAddress;
+
+        //
+        // Event delegates and marshalling objects.
+
+        private MessageReceivedEventHandler m_messageReceivedDelegate;
+        /// <summary>
+        /// Maps each subscribed handler to the AsyncOperation captured at subscription, so events
+        /// are posted back on the subscriber's synchronization context.
+        /// </summary>
+        private Dictionary<MessageReceivedEventHandler, AsyncOperation> m_messageReceivedMarshaller;
+        private Object m_messageReceivedMarshallerLock;
+        private SendOrPostCallback m_OnMessageReceivedDelegate;
+
+        /// <summary>
+        /// Domains that updates and list checks consider. The add path keeps it free of duplicates.
+        /// </summary>
+        List<byte> m_searchDomains;
+        List<DateTime> m_domainRequestSent;
+
+        internal Thread m_readThread;
+
+        //
+        // Notification bubble-up methods.
+
+        internal void OnMessageReceived(Object state)
+        {
+            Object[] eventTuple;
+            MessageReceivedEventArgs args;
+            Object sender;
+            MessageReceivedEventHandler handler;
+
+            sender = null;
+            args = null;
+
+            eventTuple = (Object[])state;
+
+            handler = (MessageReceivedEventHandler)eventTuple[0];
+
+            sender = eventTuple[1];
+            args = (MessageReceivedEventArgs)eventTuple[2];
+
+            handler(sender, args);
+        }
+
+        // End of notification bubble-up methods.
+        //
+
+        internal unsafe PtpProtocolManager* ProtocolManager
+        {
+            get
+            {
+                PtpProtocolManager* ptpProtocolManager = m_protocolManager;
+                return ptpProtocolManager;
+            }
+            set
+            {
+                m_protocolManager = value;
+            }
+        }
+
+        /// <summary>
+        /// Returns the first clock whose identity matches uuid, or null. Unlike
+        /// ResetClockInformation, it does not lock m_clocks.
+        /// </summary>
+        internal PtpClock FindClock(byte[] uuid)
+        {
+            PtpClock clock = null;
+            foreach (PtpClock c in m_clocks)
+            {
+                clock = c;
+
+                if (clock.IsClock(uuid))
+                {
+                    return clock;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Given an address, find the clock. The "address" can be the local IP-address associated with a
+        /// discovered clock, the instrument hostname (if known) associated with a discovered clock, or
+        /// a String representation of the clock UUID. If the address does not resolve to a clock, null is
+        /// returned.
+        /// </summary>
+        /// <param name="address">The server address.</param>
+        /// <returns>A reference of type PtpClock or null.</returns>
+        public PtpClock FindClock(String address)
+        {
+            PtpClock clock = null;
+            foreach (PtpClock c in Clocks)
+            {
+                clock = c;
+
+                if (clock.InstrumentHostName == address)
+                {
+                    return clock;
+                }
+
+                if (clock.IPAddress == address)
+                {
+                    return clock;
+                }
+
+                if (clock.DefaultData.ClockIdentity == address)
+                {
+                    return clock;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Always reads exactly 8 bytes from uuid, so the pointer must address at least 8 readable
+        /// bytes.
+        /// </summary>
+        internal unsafe PtpClock FindClock(byte* uuid)
+        {
+            PtpClock clock = null;
+            byte[] bUuid = new byte[8];
+
+            Marshal.Copy(new IntPtr(uuid), bUuid, 0, 8);
+
+            foreach (PtpClock c in m_clocks)
+            {
+                clock = c;
+
+                if (clock.IsClock(bUuid))
+                {
+                    return clock;
+                }
+            }
+
+            return null;
+        }
+
+        internal void ResetClockInformation()
+        {
+            PtpClock clock = null;
+            try
+            {
+                Monitor.Enter(m_clocks);
+                foreach (PtpClock c in m_clocks)
+                {
+                    clock = c;
+                    clock.MarkUpdateNeeded();
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_clocks);
+            }
+        }
+
+        /// <summary>
+        /// Takes no lock, so callers must hold m_clocks. Removing an item invalidates the foreach
+        /// enumerator, which is why each removal breaks out and rescans from the start until a full
+        /// pass removes nothing.
+        /// </summary>
+        internal void CleanClockList()
+        {
+            bool done = false;
+            bool search = true;
+            PtpClock c = null;
+
+            while (!done)
+            {
+                done = true;
+
+                foreach (PtpClock clock in m_clocks)
+                {
+                    c = clock;
+
+                    // Drops clocks that were not discovered.
+                    if (c.ClockDiscovered != search)
+                    {
+                        m_clocks.Remove(c);
+                        done = false;
+                        break;
+                    }
+
+                    bool found = false;
+                foreach (byte domain in m_searchDomains)
+                    {
+                        // A clock with null DefaultData never matches a domain and is therefore
+                        // always removed.
+                        if (c.DefaultData != null)
+                        {
+                            if (c.DefaultData.DomainNumber == domain)
+                            {
+                                found = true;
+                                break;
+                            }
+                        }
+                    }
+
+                    if (!found)
+                    {
+                        m_clocks.Remove(c);
+                        done = false;
+                        break;
+                    }
+                }
+            }
+        }
+
+        internal bool ClockHasBeenDiscovered()
+        {
+            bool search = true;
+            bool result;
+            PtpClock c = null;
+
+            result = false;
+
+            try
+            {
+                Monitor.Enter(m_clocks);
+
+                foreach (PtpClock clock in m_clocks)
+                {
+                    c = clock;
+                    if (c.ClockDiscovered == search)
+                    {
+                        result = true;
+                        break;
+                    }
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_clocks);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Returns false while any clock in a searched domain has an update still pending. Here
+        /// DefaultData is dereferenced without a null check.
+        /// </summary>
+        internal bool VerifyClockList()
+        {
+            PtpClock c = null;
+            bool result = true;
+
+            try
+            {
+                Monitor.Enter(m_clocks);
+
+                foreach (PtpClock clock in m_clocks)
+                {
+                    c = clock;
+
+                    if (m_searchDomains.Contains(c.DefaultData.DomainNumber) && !c.UpdateCompleted())
+                    {
+                        result = false;
+                        break;
+                    }
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_clocks);
+            }
+            return result;
+        }
+
+        private unsafe void FreeProtocolManager()
+        {
+            if (m_protocolManager != null)
+            {
+                PtpProtocolManager* protocolManager = m_protocolManager;
+                if (protocolManager != null)
+                {
+                    // Deletes the native object. The field is cleared right after so a second call
+                    // does nothing.
+                    Module1.DeleteProtocolManager(protocolManager, 1u);
+                }
+                m_protocolManager = null;
+            }
+        }
+
+        /// <summary>
+        /// Find active domains by polling on discovered ptp clocks.
+        /// If a clock is not found for a given domain,
+        /// the domain number is removed from the list, and vice versa:
+        /// if a Ptp Clock is discovered for a domain not included in the
+        /// initial search domain list, it is appended
+        /// to the SearchDomain list.
+        /// </summary>
+        public void FindActiveDomains()
+        {
+            int i;
+            bool exceptionOccurred = false;
+            PtpClock c = null;
+            ApplicationException appEx = null;
+            ApplicationException e = null;
+
+            SearchDomains.Clear();
+
+            for (i = 0; i <= PtpDomainUpperLimit; i++)
+            {
+                AddSearchDomain((byte)i);
+            }
+
+            try
+            {
+                UpdateClocks();
+            }
+            catch (ApplicationException ex)
+            {
+                e = ex;
+                exceptionOccurred = true;
+                appEx = e;
+            }
+
+            // Domains are added in clock order, so the list is sorted at the end. Duplicates are
+            // dropped by AddSearchDomain.
+            SearchDomains.Clear();
+
+            foreach (PtpClock cname in Clocks)
+            {
+                c = cname;
+                AddSearchDomain(c.DefaultData.DomainNumber);
+            }
+
+            SearchDomains.Sort();
+
+            if (exceptionOccurred)
+            {
+                throw appEx;
+            }
+        }
+
+        /// <summary>
+        /// This method waits until the default ptp domain (0) is synchronized to
+        /// the notion of time kept on the associated adapter or until the
+        /// method times out.<br/><br/>
+        /// Synchronization is met when each discovered clock reports offsetFromMaster
+        /// less than the indicated syncThreshold value.
+        /// 
+        /// </summary>
+        /// <param name="timeoutSeconds">Maximum time to wait for synchronization. Specified in seconds. </param>
+        /// <param name="syncThresholdNanoSeconds">The maximum amount of offset from master, in nanoseconds.</param>
+        /// <param name="syncThresholdCount">The number of consecutive sync intervals that must meet the syncThresholdNanoSeconds criteria. </param>
+        /// <returns>A value of type Boolean. If true, the domain has achieved the specified synchronization
+        /// characteristics within the indicated time-out parameters. If false, the domain
+        /// did not achieved the specified synchronization characteristics within the indicated
+        /// time-out parameters, or there are no clocks for the indicated domain.</returns>
+        public Boolean WaitForSynchronization(UInt32 timeoutSeconds, UInt32 syncThresholdNanoSeconds, UInt32 syncThresholdCount)
+        {
+            return WaitForSynchronization((byte)0, timeoutSeconds, syncThresholdNanoSeconds, syncThresholdCount);
+        }
+
+        /// <summary>
+        /// This method waits until the indicated domain is synchronized to
+        /// the notion of time reported by the associated adapter or until the
+        /// method times out.<br/><br/>
+        /// Synchronization is met when each clock reports offsetFromMaster
+        /// less than the indicated syncThreshold value.
+        ///
+        /// </summary>
+        /// <param name="domain">The PTP domain number [0-127]</param>
+        /// <param name="timeoutSeconds">Maximum time to wait for synchronization. Specified in seconds. </param>
+        /// <param name="syncThresholdNanoSeconds">The maximum amount of offset from master, in nanoseconds.</param>
+        /// <param name="syncThresholdCount">The number of consecutive sync intervals that must meet the syncThresholdNanoSeconds criteria. </param>
+        /// <returns>A value of type Boolean. If true, the domain has achieved the specified synchronization
+        /// characteristics within the indicated time-out parameters. If false, the domain
+        /// did not achieved the specified synchronization characteristics within the indicated
+        /// time-out parameters, or there are no clocks for the indicated domain.</returns>
+        public Boolean WaitForSynchronization(byte domain, UInt32 timeoutSeconds, UInt32 syncThresholdNanoSeconds, UInt32 syncThresholdCount)
+        {
+            Boolean notThere = true;
+            Boolean result;
+            UInt32 sleepTime;
+            PtpClock clock = null;
+            List<PtpClock> clocks = null;
+
+            result = true;
+
+            // Polite behavior - sleep for individual clocks called-out by 2^LogMeanSyncInterval * 1000.
+            sleepTime = 2000;
+
+            // The count is clamped to 1..30. A zero count is raised to 1 because the service
+            // treats zero as an error.
+            if (syncThresholdCount > 30)
+            {
+                syncThresholdCount = 30;
+            }
+
+            // Check on zero as this is an error case for the service.
+
+            if (syncThresholdCount == 0)
+            {
+                syncThresholdCount = 1;
+            }
+
+            DateTime end = DateTime.Now;
+            // timeoutSeconds is cast to int, so values above int.MaxValue wrap to a negative
+            // duration and the first deadline check fails at once.
+            TimeSpan duration = new TimeSpan(0, 0, (int)timeoutSeconds);
+            TimeSpan time = duration;
+            end = end.Add(time);
+
+            Boolean capture = m_captureClockHistory;
+            m_captureClockHistory = true;
+
+            clocks = FindClocks(domain);
+
+            if (clocks.Count == 0)
+            {
+                m_captureClockHistory = capture;
+                return false;
+            }
+
+            while (true)
+            {
+                result = true;
+
+                if (DateTime.Now >= end)
+                {
+                    result = false;
+                    break;
+                }
+
+                foreach (PtpClock cname in clocks)
+                {
+                    clock = cname;
+
+                    // IsSynchronized is evaluated twice per clock. Any status other than
+                    // Synchronized keeps the loop going.
+                    if (clock.IsSynchronized(syncThresholdNanoSeconds, syncThresholdCount) == ClockSyncStatus.Unsynchronized ||
+                        clock.IsSynchronized(syncThresholdNanoSeconds, syncThresholdCount) == ClockSyncStatus.InsufficientInformation)
+                    {
+                        // The next sleep is 2^LogMeanSyncInterval seconds of the last lagging
+                        // clock. For example, 0 gives 1000 ms and -3 gives 0.125 truncated to 0,
+                        // then 0 ms, so the loop polls without pausing. When no clock lags, the
+                        // 2000 ms default or the previous value is used.
+                        sleepTime = (uint)Math.Pow(2, (double)clock.PortData.LogMeanSyncInterval);
+                        sleepTime = sleepTime * 1000;
+                        result = false;
+                    }
+                }
+
+                // notThere is always true, so this exits once every clock is synchronized.
+                if (result == notThere)
+                {
+                    break;
+                }
+
+                Thread.Sleep((int)sleepTime);
+            }
+
+            m_captureClockHistory = capture;
+            return result;
+        }
+
+        /// <summary>
+        /// Snapshot list of the clocks in the domain. Later changes to m_clocks do not change it.
+        /// </summary>
+        internal List<PtpClock> FindClocks(byte domain)
+        {
+            PtpClock clock = null;
+            List<PtpClock> clocks = null;
+
+            clocks = new List<PtpClock>();
+
+            foreach (PtpClock c in m_clocks)
+            {
+                clock = c;
+
+                if (clock.DefaultData.DomainNumber == domain)
+                {
+                    clocks.Add(clock);
+                }
+            }
+
+            return clocks;
+        }
+
+        /// <summary>
+        /// Find the master clock on the network. If there are multiple clocks in the master role,
+        /// then the clock selection will be arbitrary (the first found in the clock list)! If this is not
+        /// desirable, then call the FindMasterClock(domain) function instead.
+        /// If no master can be found, then null will be returned.
+        /// </summary>
+        /// <returns>A reference of type PtpClock or null.</returns>
+        public PtpClock FindMasterClock()
+        {
+            return FindMasterClock(0);
+        }
+
+        /// <summary>
+        /// Given a PTP domain, find the master clock on the network.
+        /// If no master can be found, then null will be returned.
+        /// </summary>
+        /// <param name="domain">PTP domain [0-127]</param>
+        /// <returns>A reference of type PtpClock or null.</returns>
+        public PtpClock FindMasterClock(byte domain)
+        {
+            PtpClock clock = null;
+            foreach (PtpClock c in m_clocks)
+            {
+                clock = c;
+
+                if (clock.DefaultData.DomainNumber == domain && clock.PortData.PortState == PtpPortState.Master)
+                {
+                    if (clock.IsClock(clock.ParentData.ParentPortIdentity.ClockIdentity))
+                    {
+                        return clock;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Matches instrument host names to clocks. Each local server's 6-byte MAC is widened to an
+        /// 8-byte clock identity by inserting FF-FE after the third byte. For example,
+        /// 00-30-D3-12-34-56 becomes 00-30-D3-FF-FE-12-34-56.
+        /// </summary>
+        public void GetInstrumentHostNames()
+        {
+            byte[] macBytes;
+            byte[] macLong;
+            IPAddressEX[] localServers;
+            IPAddressEX addr;
+            Vxi11Discovery d = null;
+            Int32 i;
+            PtpClock c;
+
+            localServers = null;
+            addr = null;
+            macBytes = null;
+            macLong = null;
+            c = null;
+
+            if (m_clocks.Count > 0)
+            {
+                d = new Vxi11Discovery();
+
+                localServers = d.GetLocalServers();
+
+                for (i = 0; i < localServers.Length; i++)
+                {
+                    addr = localServers[i];
+
+                    if (addr.LookupMacAddress())
+                    {
+                        macBytes = addr.MacAddress;
+
+                        macLong = new byte[8];
+                        Array.Copy(macBytes, macLong, 3);
+                        macLong[3] = 0xFF;
+                        macLong[4] = 0xFE;
+                        Array.Copy(macBytes, 3, macLong, 5, 3);
+
+                        c = FindClock(macLong);
+
+                        if (c != null)
+                        {
+                            if (addr.LookupHostname())
+                            {
+                                c.SetInstrumentName(addr.Hostname);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the domain to the search list. This will be used for the next update.
+        /// </summary>
+        /// <param name="domain">The PTP domain [0-127]</param>
+        public void AddSearchDomain(byte domain)
+        {
+            if (m_searchDomains.Contains(domain))
+            {
+                return;
+            }
+
+            m_searchDomains.Add(domain);
+        }
+
+        /// <summary>
+        /// Deletes the indicated domain from the search list.
+        /// This will be used for the next update.
+        /// </summary>
+        /// <param name="domain">The PTP domain [0-127]</param>
+        public void DeleteSearchDomain(byte domain)
+        {
+            if (m_searchDomains.Contains(domain))
+            {
+                m_searchDomains.Remove(domain);
+            }
+        }
+
+        /// <summary>
+        /// Resets the search domain list to its default contents: the default domain 0.
+        /// </summary>
+        public void ResetSearchDomains()
+        {
+            m_searchDomains.Clear();
+            m_searchDomains.Add(0);
+        }
+
+        /// <summary>
+        /// The clocks
+        /// </summary>
+        public List<PtpClock> Clocks
+        {
+            get
+            {
+                return m_clocks;
+            }
+        }
+
+        /// <summary>
+        /// The management message query timeout
+        /// </summary>
+        public UInt32 ManagementMessageQueryTimeout
+        {
+            get
+            {
+                return m_managementMessageQueryTimeout;
+            }
+            set
+            {
+                m_managementMessageQueryTimeout = value;
+            }
+        }
+
+        /// <summary>
+        /// The maximum PTP domain number.
+        /// </summary>
+        public byte PtpDomainUpperLimit
+        {
+            // Highest domain number. FindActiveDomains loops over 0 to this value inclusive, which
+            // is 128 domains.
+            get
+            {
+                return 127;
+            }
+        }
+
+        /// <summary>
+        /// If true, the PTP clock sync history is captured. The history is a list of offsetFromMaster time
+        /// differences processed during either WaitForSynchronization or WaitForAccumulatedSynchronization
+        /// services.
+        /// </summary>
+        public Boolean CaptureClockHistory
+        {
+            get
+            {
+                return m_captureClockHistory;
+            }
+            set
+            {
+                m_captureClockHistory = value;
+            }
+        }
+
+        /// <summary>
+        /// Returns a reference to the local PTP time clock. This method is for internal use only.
+        /// </summary>
+        public IPtpLocalClock LocalClock
+        {
+            get
+            {
+                IPtpLocalClock clock = PtpTime.LocalClock;
+                return clock;
+            }
+        }
+
+        /// <summary>
+        /// The search domains.
+        /// </summary>
+        public List<byte> SearchDomains
+        {
+            get
+            {
+                return m_searchDomains;
+            }
+        }
+
+        /// <summary>
+        /// Public constructor.
+        /// The adapter may be specified using an address string of the form:
+        ///     adapterName
+        ///     nn.nn.nn.nn
+        ///     mm-mm-mm-ss-ss-ss
+        /// where:<br/><br/>
+        /// adapterName is the textual description associated with the adapter in the OS..<br/>
+        /// nn.nn.nn.nn is the IP-address associated with the adapter.<br/>
+        /// mm-mm-mm-ss-ss-ss is the MAC-address associated with the adapter.
+        /// </summary>
+        /// <param name="adapterAddress">The address of the network adapter.</param>
+        public PtpManager(String adapterAddress)
+        {
+
+            Exception fail = null;
+            try
+            {
+                m_adapterAddress = adapterAddress;
+                Initialize();
+            }
+            catch (Exception ex)
+            {
+                fail = ex;
+                throw new ApplicationException("Error creating PtpManager.", fail);
+            }
+        }
+
+        /// <summary>
+        /// Public constructor using an unspecified adapter address.
+        /// </summary>
+        public PtpManager()
+        {
+
+            Exception fail = null;
+            try
+            {
+                m_adapterAddress = String.Empty;
+                Initialize();
+            }
+            catch (Exception ex)
+            {
+                fail = ex;
+                throw new ApplicationException("Error creating PtpManager.", fail);
+            }
+        }
+
+        private void DisposeCore()
+        {
+            FreeProtocolManager();
+        }
+
+        /// <summary>
+        /// When the client program calls Dispose(), this function is called 
+        /// </summary>
+        /// <param name="disposing"></param>
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // Both branches only free the native manager. No managed object is touched, so the
+            // path is also valid from the finalizer.
+            if (disposing)
+            {
+                DisposeCore();
+            }
+            else
+            {
+                // Release the native protocol manager.
+                FreeProtocolManager();
+            }
+        }
+
+        /// <summary>
+        /// The PtpManager class implements finalize so that if the client
+        /// forgot to call Dispose(), we GC Finalize will call it for them.<br/><br/>
+        /// 
+        /// To run finalizers at the earliest opportunity, C# developers should call
+        /// GC.Collect() right after the method that sets the object to null.
+        /// </summary>
+        ~PtpManager()
+        {
+            Dispose(false);
+        }
+            
+        /// <summary>
+        /// This method is an implementation detail of the IDisposable interface.
+        /// </summary>
+        public void Dispose()
+        {
+            this.Dispose(true);
+
+            // This object will be cleaned up by the Dispose method.
+            // Therefore, you should call GC.SupressFinalize to
+            // take this object off the finalization queue
+            // and prevent finalization code for this object
+            // from executing a second time.
+
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Each handler may be subscribed only once. A second add throws. Removing a handler that
+        /// was never added is ignored.
+        /// </summary>
+        public virtual event MessageReceivedEventHandler MessageReceived
+        {
+            add
+            {
+                AsyncOperation asyncOp = null;
+
+                try
+                {
+                    Monitor.Enter(m_messageReceivedMarshallerLock);
+
+                    if (m_messageReceivedMarshaller.ContainsKey(value))
+                    {
+                        throw new ApplicationException("Duplicate event handler registration detected.");
+                    }
+
+                    // Captures the current synchronization context. Subscribing from a UI thread
+                    // makes events arrive on that thread.
+                    asyncOp = AsyncOperationManager.CreateOperation(value);
+
+                    m_messageReceivedDelegate += value;
+                    if (!m_messageReceivedMarshaller.ContainsKey(value))
+                    {
+                        m_messageReceivedMarshaller.Add(value, asyncOp);
+                    }
+
+                }
+                finally
+                {
+                    Monitor.Exit(m_messageReceivedMarshallerLock);
+                }
+            }
+            remove
+            {
+                AsyncOperation asyncOp = null;
+
+                try
+                {
+                    Monitor.Enter(m_messageReceivedMarshallerLock);
+
+                    if (m_messageReceivedMarshaller.ContainsKey(value))
+                    {
+                        m_messageReceivedDelegate -= value;
+
+                        asyncOp = m_messageReceivedMarshaller[value];
+
+                        // Ends the operation taken at subscription so its context is released.
+                        asyncOp.OperationCompleted();
+
+                        m_messageReceivedMarshaller.Remove(value);
+
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(m_messageReceivedMarshallerLock);
+                }
+            }
+        }         // End of event member accessors.
+    
+        // Start of functions that bubble-up events to client listener(s).
+
+        [SpecialName()]
+        public virtual void raise_MessageReceived(Object sender, MessageReceivedEventArgs args)
+        {
+            Object[] eventTuple;
+            Int32 i;
+            MessageReceivedEventHandler eventHandler;
+            AsyncOperation eventMarshaller;
+            Delegate[] ptr = null;
+            Delegate[] invocationList = null;
+
+            eventHandler = null;
+            eventMarshaller = null;
+            eventTuple = null;
+
+            Object[] eventState = null;
+
+            if (m_messageReceivedDelegate != null)
+            {
+                try
+                {
+                    Monitor.Enter(m_messageReceivedMarshallerLock);
+
+                    ptr = m_messageReceivedDelegate.GetInvocationList();
+                    invocationList = ptr;
+                    for (i = 0; i < invocationList.Length; i++)
+                    {
+                        eventHandler = ((MessageReceivedEventHandler)(invocationList[i]));
+
+                        if (m_messageReceivedMarshaller.ContainsKey(eventHandler))
+                        {
+                            eventMarshaller = m_messageReceivedMarshaller[eventHandler];
+                            if (eventMarshaller != null)
+                            {
+                                eventTuple = new object[3];
+                                eventTuple[0] = eventHandler;
+                                eventTuple[1] = sender;
+                                eventTuple[2] = args;
+                                eventState = eventTuple;
+                                eventMarshaller.Post(m_OnMessageReceivedDelegate, eventState);
+                            }
+                        }
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(m_messageReceivedMarshallerLock);
+                }
+            }
+        }
+
+        // End of notification bubble-up methods.
+    }
+}

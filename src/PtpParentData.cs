@@ -1,0 +1,155 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Agilent.TMFramework.Lxi.Timing {
+
+	/// <summary>
+	/// Lxi PTP Parent Data class.
+	/// All Parent Data objects for LXI appliances must use this class to implement the
+	/// IParentData interface.
+	/// </summary>
+	public class PtpParentData : PtpData, ICloneable {
+
+		#region Internal Methods
+
+		internal PtpParentData() {
+			// The port identity starts with a placeholder clock identity so it is never null
+			// before the data is filled in.
+			m_parentPortIdentity = new PtpPortIdentity();
+			m_parentPortIdentity.ClockIdentity = "Uninitialized";
+
+			m_grandmasterClockQuality = new PtpClockQuality();
+
+			m_grandmasterIdentity = "Uninitialized"; 
+		}
+
+		#endregion
+
+		#region Interface Implementations
+
+		/// <summary>
+		/// Returns a copy of this object.
+		/// </summary>
+		/// <returns>The copy.</returns>
+		public virtual object Clone() {
+			PtpParentData clone = null;
+
+			clone = (PtpParentData)this.MemberwiseClone();
+			// Clone gives the parent port identity a new object but copies only its ClockIdentity,
+			// so any other fields of that identity are left at their defaults.
+			clone.m_parentPortIdentity = new PtpPortIdentity();
+			clone.m_parentPortIdentity.ClockIdentity = this.m_parentPortIdentity.ClockIdentity;
+			clone.m_grandmasterIdentity = this.m_grandmasterIdentity;
+
+			return (clone);
+		}
+
+		#endregion
+
+		#region Public Properties
+
+		/// <summary>
+		/// Read only property indicating PTP identity of the grandmaster clock.
+		/// </summary>
+		public PtpPortIdentity ParentPortIdentity {
+			get {
+				return (m_parentPortIdentity);
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating another instruments PTP statistics are
+		/// being used.
+		/// A value of True means another active PTP clock's statistics are being used.
+		/// A value of False means local statistics are being used.
+		/// </summary>
+		public bool UsableParentStats {
+			[return: MarshalAs(UnmanagedType.U1)]
+			get {
+				return (m_parentStats);
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			internal set {
+				m_parentStats = value;
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating the scaled Allan deviation estimates
+		/// of frequency of local clock relative to master clock.
+		/// </summary>
+		public Int16 ObservedParentScaledLogVariance {
+			get {
+				return (m_observedParentScaledLogVariance);
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating an estimate value.
+		/// if observedParentStats is false this value is equal to 0.
+		/// </summary>
+		public Int32 ObservedParentClockPhaseChangeRate {
+			get {
+				return (m_observedParentClockPhaseChangeRate);
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating the clock identity of the Grandmaster
+		/// clock associated with this instrument.
+		/// </summary>
+		public string GrandmasterIdentity {
+			get {
+				return (m_grandmasterIdentity);
+			}
+			internal set {
+				 m_grandmasterIdentity = value;
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating the PTP ClockQuality object of the
+		/// grandmaster clock associated with this instrument.
+		/// </summary>
+		public PtpClockQuality GrandmasterClockQuality {
+			get {
+				return (m_grandmasterClockQuality);
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating the priority1 of the grandmaster
+		/// clock associated with this instrument.
+		/// </summary>
+		public byte GrandmasterPriority1 {
+			get {
+				return (m_grandmasterPriority1);
+			}
+		}
+
+		/// <summary>
+		/// Read only property indicating the priority2 of the grandmaster
+		/// clock associated with this instrument.
+		/// </summary>
+		public byte GrandmasterPriority2 {
+			get {
+				return (m_grandmasterPriority2);
+			}
+		}
+
+		#endregion
+
+		#region Private Attributes
+
+		private PtpPortIdentity m_parentPortIdentity;
+		private bool m_parentStats;
+		private Int16 m_observedParentScaledLogVariance;
+		private Int32 m_observedParentClockPhaseChangeRate;
+		private string m_grandmasterIdentity;
+		private PtpClockQuality m_grandmasterClockQuality;
+		private byte m_grandmasterPriority1;
+		private byte m_grandmasterPriority2;
+
+		#endregion
+	}
+}

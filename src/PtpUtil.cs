@@ -1,0 +1,150 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace Agilent.TMFramework.Lxi.Timing
+{
+	/// <summary>
+	/// General utility functions.
+	/// </summary>
+	public class PtpUtil
+	{
+
+		/// <summary>
+		/// Reads exactly 8 bytes and formats them as uppercase hex joined by dashes, for example
+		/// 00-30-D3-FF-FE-12-34-56. This is the form FindClock(String) compares against.
+		/// </summary>
+		internal static unsafe String PtpUuidToString(byte* clockId)
+		{
+			byte first;
+			byte second;
+			byte third;
+			byte fourth;
+			byte fifth;
+			byte sixth;
+			byte seventh;
+			byte eighth;
+			String value;
+
+			first = (byte)clockId[0];
+			second = (byte)clockId[1];
+			third = (byte)clockId[2];
+
+			fourth = (byte)clockId[3];
+
+			fifth = (byte)clockId[4];
+			sixth = (byte)clockId[5];
+
+			seventh = (byte)clockId[6];
+			eighth = (byte)clockId[7];
+
+			value = String.Format("{0}-{1}-{2}-{3}-{4}-{5}-{6}-{7}",
+				first.ToString("X2"),
+				second.ToString("X2"),
+				third.ToString("X2"),
+				fourth.ToString("X2"),
+				fifth.ToString("X2"),
+				sixth.ToString("X2"),
+				seventh.ToString("X2"),
+				eighth.ToString("X2"));
+
+			return value;
+		}
+
+        /// <summary>
+        /// Decodes as ASCII, where bytes above 0x7F become '?'. Only trailing NUL characters are
+        /// trimmed, so an embedded NUL stays in the string.
+        /// </summary>
+        internal static unsafe String OctetToString(byte* buffer, int bufferLength)
+        {
+            byte[] byteBuffer = null;
+            char[] chars;
+            Encoding encoder = null;
+            char[] strip = null;
+            chars = null;
+            String value;
+
+            String longString;
+            longString = null;
+
+            if (bufferLength == 0)
+            {
+                return "";
+            }
+
+            byteBuffer = new byte[bufferLength];
+
+            Marshal.Copy(new IntPtr(buffer), byteBuffer, 0, bufferLength);
+
+            encoder = Encoding.ASCII;
+            chars = new char[encoder.GetCharCount(byteBuffer)];
+            chars = encoder.GetChars(byteBuffer);
+
+            longString = new String(chars);
+
+            strip = new char[1];
+            strip[0] = ((Char)0);
+
+            value = longString.TrimEnd(strip);
+
+            return value;
+        }
+
+		/// <summary>
+		/// Copies at most len bytes of the ANSI form of the string. As with strncpy, the result is
+		/// not NUL-terminated when the string fills len. The temporary HGLOBAL copy is freed here.
+		/// </summary>
+		internal static unsafe void StringToChar(String @string, sbyte* outstr, int len)
+		{
+			sbyte* p;
+			IntPtr ptr;
+
+			if (len == 0)
+				return;
+
+			IntPtr pString = Marshal.StringToHGlobalAnsi(@string);
+			p = (sbyte*)pString.ToPointer();
+
+			outstr = Module1.strncpy(outstr, p, (uint)len);
+
+			ptr = new IntPtr(p);
+			Marshal.FreeHGlobal(ptr);
+
+			return;
+		}
+
+		/// <summary>
+		/// Returns an empty string for a null buffer or zero length, otherwise uppercase hex bytes
+		/// separated by dashes with no trailing dash.
+		/// </summary>
+		internal static unsafe String OctetToHexString(byte* buffer,
+			int bufferLength)
+		{
+			int i;
+			byte b;
+			StringBuilder builder = null;
+
+			if (bufferLength == 0 || buffer == null)
+			{
+				return "";
+			}
+
+			builder = new StringBuilder();
+
+			for (i = 0; i < bufferLength; i++)
+			{
+				b = (byte)buffer[i];
+
+				builder.Append(b.ToString("X2"));
+
+				if (i < bufferLength - 1)
+				{
+					builder.Append("-");
+				}
+			}
+
+			return builder.ToString();
+		}
+
+	}
+}
