@@ -56,7 +56,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// Constructor.
         /// </summary>
         /// <param name="parent">Parent PtpManager</param>
-        internal PtpClock(PtpManager parent)
+        internal unsafe PtpClock(PtpManager parent)
         {
             this.parent = parent;
 
@@ -111,6 +111,105 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             // initialize that particular data structure from the packet data in the TLV
             data.InitializeData(pkt);
+        }
+
+        /// <summary>
+        /// Takes the response to a GET of a data set or the clock description and marks it received.
+        /// </summary>
+        /// <param name="pkt">Decoded management response from this clock</param>
+        internal unsafe void ProcessManagementResponse(PtpMgmtHeaderPacket* pkt)
+        {
+            switch ((PtpManagementId)pkt->managementId)
+            {
+                case PtpManagementId.DefaultDataSet:
+                    ProcessDataSetPacket(m_defaultData, pkt);
+                    m_receivedClockData |= ReceivedClockData.DefaultDataReceived;
+                    break;
+                case PtpManagementId.CurrentDataSet:
+                    ProcessDataSetPacket(m_currentData, pkt);
+                    m_receivedClockData |= ReceivedClockData.CurrentDataReceived;
+                    break;
+                case PtpManagementId.ParentDataSet:
+                    ProcessDataSetPacket(m_parentData, pkt);
+                    m_receivedClockData |= ReceivedClockData.ParentDataReceived;
+                    break;
+                case PtpManagementId.TimePropertiesDataSet:
+                    ProcessDataSetPacket(m_timePropertiesData, pkt);
+                    m_receivedClockData |= ReceivedClockData.TimeDataReceived;
+                    break;
+                case PtpManagementId.PortDataSet:
+                    ProcessDataSetPacket(m_portData, pkt);
+                    m_receivedClockData |= ReceivedClockData.PortDataReceived;
+                    break;
+                case PtpManagementId.ClockDescription:
+                    ProcessClockDescription(pkt->dataField);
+                    m_receivedClockData |= ReceivedClockData.ClockDescriptionReceived;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Decodes the CLOCK_DESCRIPTION data field. The clock type bits 0x8000 (ordinary) down to
+        /// 0x0800 (management node) map to PtpClockType 0x01 up to 0x10.
+        /// </summary>
+        private unsafe void ProcessClockDescription(byte* data)
+        {
+            int clockType = (int)PtpUtil.OctetToUInt64(data, 2);
+            int length;
+
+            m_clockType = PtpClockType.None;
+            for (int i = 0; i < 5; i++)
+            {
+                if ((clockType & (0x8000 >> i)) != 0)
+                {
+                    m_clockType |= (PtpClockType)(1 << i);
+                }
+            }
+            data += 2;
+
+            m_physicalLayerProtocol = PtpUtil.OctetToString(data + 1, data[0]);
+            data += 1 + data[0];
+
+            length = (int)PtpUtil.OctetToUInt64(data, 2);
+            m_physicalAddress = PtpUtil.OctetToHexString(data + 2, length);
+            data += 2 + length;
+
+            m_protocolAddress.NetProtocol = (PtpNetProtocol)PtpUtil.OctetToUInt64(data, 2);
+            length = (int)PtpUtil.OctetToUInt64(data + 2, 2);
+            if (m_protocolAddress.NetProtocol == PtpNetProtocol.PtpUdpIpv4 && length == 4)
+            {
+                m_ipAddress = String.Format("{0}.{1}.{2}.{3}", data[4], data[5], data[6], data[7]);
+                m_protocolAddress.ProtocolAddress = m_ipAddress;
+            }
+            else
+            {
+                m_protocolAddress.ProtocolAddress = PtpUtil.OctetToHexString(data + 4, length);
+            }
+            data += 4 + length;
+
+            m_manufacturerIdentity = PtpUtil.OctetToHexString(data, 3);
+            data += 4;
+
+            m_productDescription = PtpUtil.OctetToString(data + 1, data[0]);
+            data += 1 + data[0];
+            m_revisionData = PtpUtil.OctetToString(data + 1, data[0]);
+            data += 1 + data[0];
+            m_userDescription = PtpUtil.OctetToString(data + 1, data[0]);
+            data += 1 + data[0];
+
+            m_profileIdentity = PtpUtil.OctetToHexString(data, 6);
+        }
+
+        /// <summary>
+        /// Sends a SET of priority1 or priority2 to this clock in its domain.
+        /// </summary>
+        private unsafe void SendSetPriority(byte priority, PtpMgmtTlvIdType id)
+        {
+            // The data field is the priority and one reserved octet.
+            byte[] dataField = new byte[2] { priority, 0 };
+
+            parent.ProtocolManager->SendManagementMessage(m_defaultData.DomainNumber, m_clockUuid, s_allPortsId,
+                PtpProtocolManager.ActionSet, (PtpManagementId)id, dataField);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -30,6 +30,17 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		}
 
 		/// <summary>
+		/// Decodes the CURRENT_DATA_SET data field; the time intervals become seconds.
+		/// </summary>
+		unsafe internal override void InitializeData(PtpMgmtHeaderPacket* packet) {
+			byte* data = packet->dataField;
+
+			m_stepsRemoved = (Int16)PtpUtil.OctetToUInt64(data, 2);
+			m_offsetFromMaster = PtpUtil.OctetToTimeInterval(data + 2);
+			m_meanPathDelay = PtpUtil.OctetToTimeInterval(data + 10);
+		}
+
+		/// <summary>
 		/// Returns a copy of this object.
 		/// </summary>
 		/// <returns>The copy.</returns>

@@ -244,6 +244,15 @@ namespace Agilent.TMFramework.Lxi.Timing
 		PrimaryDomain = (int)0x2025,
 	}
 
+	/// <summary>
+	/// Management ids of the SET requests a PtpClock sends.
+	/// </summary>
+	internal enum PtpMgmtTlvIdType
+	{
+		SetPriority1 = PtpManagementId.Priority1,
+		SetPriority2 = PtpManagementId.Priority2,
+	}
+
 	#endregion
 	
 	#region Destructured signed enum.

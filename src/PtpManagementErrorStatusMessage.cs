@@ -27,8 +27,8 @@ namespace Agilent.TMFramework.Lxi.Timing
 		internal PtpManagementErrorStatusMessage()
 		{
 			// These defaults hold until something assigns them, so an unfilled message reports
-			// PTP_NOT_SUPPORTED with "Uninitialized" as its text.
-			m_managementErrorId = PtpManagementErrorId.PTP_NOT_SUPPORTED;
+			// NotSupported with "Uninitialized" as its text.
+			m_managementErrorId = PtpManagementErrorId.NotSupported;
 			m_displayData = "Uninitialized";
 			// Runs after the base constructor has set Management, so the error-status type
 			// replaces it.

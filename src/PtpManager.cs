@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Net.Sockets;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -319,6 +320,192 @@ namespace Agilent.TMFramework.Lxi.Timing
                     Module1.DeleteProtocolManager(protocolManager, 1u);
                 }
                 m_protocolManager = null;
+            }
+        }
+
+        /// <summary>
+        /// Creates the collections and locks, the default search domain 0, the protocol manager on
+        /// the adapter and the read thread.
+        /// </summary>
+        private unsafe void Initialize()
+        {
+            m_clocks = new List<PtpClock>();
+            m_searchDomains = new List<byte>();
+            m_searchDomains.Add(0);
+            m_domainRequestSent = new List<DateTime>();
+            m_managementMessageQueryTimeout = 1000;
+            m_lastResponseTimeoutSync = new Object();
+            m_messageReceivedMarshaller = new Dictionary<MessageReceivedEventHandler, AsyncOperation>();
+            m_messageReceivedMarshallerLock = new Object();
+            m_OnMessageReceivedDelegate = new SendOrPostCallback(OnMessageReceived);
+
+            m_protocolManager = PtpProtocolManager.Create();
+            m_protocolManager->initializeNetProtocol(m_adapterAddress);
+
+            m_readThread = new Thread(new ThreadStart(ReadPackets));
+            m_readThread.IsBackground = true;
+            m_readThread.Name = "PtpManager read thread";
+            m_readThread.Start();
+        }
+
+        /// <summary>
+        /// Receives the packets of both sockets and dispatches them until the sockets are closed.
+        /// </summary>
+        private unsafe void ReadPackets()
+        {
+            Socket eventSocket = m_protocolManager->EventSocket;
+            Socket generalSocket = m_protocolManager->GeneralSocket;
+            List<Socket> readable = new List<Socket>();
+            byte[] buffer = new byte[2048];
+            int length;
+
+            try
+            {
+                while (true)
+                {
+                    readable.Clear();
+                    readable.Add(eventSocket);
+                    readable.Add(generalSocket);
+                    Socket.Select(readable, null, null, 200000);
+
+                    foreach (Socket socket in readable)
+                    {
+                        length = socket.Receive(buffer);
+                        if (length >= 34)
+                        {
+                            fixed (byte* wire = buffer)
+                            {
+                                ProcessPacket(wire, length);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (ObjectDisposedException)
+            {
+                // The sockets were closed by Dispose.
+            }
+            catch (SocketException)
+            {
+            }
+        }
+
+        private unsafe void ProcessPacket(byte* wire, int length)
+        {
+            PtpMgmtHeaderPacket packet;
+            PtpClock clock = null;
+
+            if ((PtpMessageType)(wire[0] & 0x0F) != PtpMessageType.ManagementMessage)
+            {
+                return;
+            }
+
+            PtpMgmtHeaderPacket.Decode(wire, length, &packet);
+
+            if (packet.actionField != PtpProtocolManager.ActionResponse || packet.tlvType != (ushort)PtpTlvType.Management)
+            {
+                return;
+            }
+
+            try
+            {
+                Monitor.Enter(m_clocks);
+
+                clock = FindClock(packet.header.sourcePortId.clockIdentity);
+                if (clock == null && m_addNewClocks && m_searchDomains.Contains(packet.header.domainNumber))
+                {
+                    clock = new PtpClock(this);
+                    clock.SetClockUuidFromPacket(packet.header.sourcePortId.clockIdentity);
+                    m_clocks.Add(clock);
+                }
+
+                if (clock != null)
+                {
+                    clock.ClockDiscovered = true;
+                    clock.ProcessManagementResponse(&packet);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_clocks);
+            }
+
+            try
+            {
+                Monitor.Enter(m_lastResponseTimeoutSync);
+                m_lastResponseTimeout = Environment.TickCount;
+            }
+            finally
+            {
+                Monitor.Exit(m_lastResponseTimeoutSync);
+            }
+        }
+
+        /// <summary>
+        /// Updates the clock list: every clock in the search domains is asked for its data sets and
+        /// clock description, and the method returns once no response has come for
+        /// ManagementMessageQueryTimeout milliseconds. Clocks that did not answer are removed.
+        /// </summary>
+        public unsafe void UpdateClocks()
+        {
+            PtpManagementId[] managementIds = new PtpManagementId[] {
+                PtpManagementId.DefaultDataSet, PtpManagementId.CurrentDataSet, PtpManagementId.ParentDataSet,
+                PtpManagementId.TimePropertiesDataSet, PtpManagementId.PortDataSet, PtpManagementId.ClockDescription };
+            int elapsed;
+
+            ResetClockInformation();
+            m_addNewClocks = true;
+
+            try
+            {
+                Monitor.Enter(m_lastResponseTimeoutSync);
+                m_lastResponseTimeout = Environment.TickCount;
+            }
+            finally
+            {
+                Monitor.Exit(m_lastResponseTimeoutSync);
+            }
+
+            foreach (byte domain in m_searchDomains)
+            {
+                foreach (PtpManagementId managementId in managementIds)
+                {
+                    m_protocolManager->SendManagementMessage(domain, PtpClock.AllClocksId, PtpClock.AllPortsId,
+                        PtpProtocolManager.ActionGet, managementId, null);
+                }
+            }
+
+            do
+            {
+                Thread.Sleep(50);
+
+                try
+                {
+                    Monitor.Enter(m_lastResponseTimeoutSync);
+                    elapsed = Environment.TickCount - m_lastResponseTimeout;
+                }
+                finally
+                {
+                    Monitor.Exit(m_lastResponseTimeoutSync);
+                }
+            }
+            while (elapsed < m_managementMessageQueryTimeout);
+
+            m_addNewClocks = false;
+
+            try
+            {
+                Monitor.Enter(m_clocks);
+                CleanClockList();
+            }
+            finally
+            {
+                Monitor.Exit(m_clocks);
+            }
+
+            if (!VerifyClockList())
+            {
+                throw new ApplicationException("Some clocks did not answer all data set requests.");
             }
         }
 
@@ -774,8 +961,18 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
         }
 
-        private void DisposeCore()
+        private unsafe void DisposeCore()
         {
+            // Closing the sockets ends the read thread, which is awaited before the native
+            // manager is freed.
+            if (m_protocolManager != null)
+            {
+                m_protocolManager->Close();
+                if (m_readThread != null && m_readThread != Thread.CurrentThread)
+                {
+                    m_readThread.Join();
+                }
+            }
             FreeProtocolManager();
         }
 

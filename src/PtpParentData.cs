@@ -23,6 +23,25 @@ namespace Agilent.TMFramework.Lxi.Timing {
 			m_grandmasterIdentity = "Uninitialized"; 
 		}
 
+		/// <summary>
+		/// Decodes the PARENT_DATA_SET data field.
+		/// </summary>
+		unsafe internal override void InitializeData(PtpMgmtHeaderPacket* packet) {
+			byte* data = packet->dataField;
+
+			m_parentPortIdentity.ClockIdentity = PtpUtil.PtpUuidToString(data);
+			m_parentPortIdentity.PortNumber = (ushort)PtpUtil.OctetToUInt64(data + 8, 2);
+			m_parentStats = (data[10] & 0x01) != 0;
+			m_observedParentScaledLogVariance = (Int16)PtpUtil.OctetToUInt64(data + 12, 2);
+			m_observedParentClockPhaseChangeRate = (Int32)PtpUtil.OctetToUInt64(data + 14, 4);
+			m_grandmasterPriority1 = data[18];
+			m_grandmasterClockQuality.ClockClass = data[19];
+			m_grandmasterClockQuality.ClockAccuracy = (PtpClockAccuracy)data[20];
+			m_grandmasterClockQuality.OffsetScaledLogVariance = (ushort)PtpUtil.OctetToUInt64(data + 21, 2);
+			m_grandmasterPriority2 = data[23];
+			m_grandmasterIdentity = PtpUtil.PtpUuidToString(data + 24);
+		}
+
 		#endregion
 
 		#region Interface Implementations

@@ -17,6 +17,25 @@ namespace Agilent.TMFramework.Lxi.Timing {
 			m_portIdentity.ClockIdentity = "Uninitialized";
 		}
 
+		/// <summary>
+		/// Decodes the PORT_DATA_SET data field; the peer mean path delay becomes seconds.
+		/// </summary>
+		unsafe internal override void InitializeData(PtpMgmtHeaderPacket* packet) {
+			byte* data = packet->dataField;
+
+			m_portIdentity.ClockIdentity = PtpUtil.PtpUuidToString(data);
+			m_portIdentity.PortNumber = (ushort)PtpUtil.OctetToUInt64(data + 8, 2);
+			m_portState = (PtpPortState)data[10];
+			m_logMeanDelayRequestInterval = (SByte)data[11];
+			m_peerMeanPathDelay = PtpUtil.OctetToTimeInterval(data + 12);
+			m_logMeanAnnounceInterval = (SByte)data[20];
+			m_announceReceiptTimeout = data[21];
+			m_logMeanSyncInterval = (SByte)data[22];
+			m_delayMechanism = (PtpDelayMechanism)data[23];
+			m_logMeanPdelayReqInterval = (SByte)data[24];
+			m_versionNumber = (byte)(data[25] & 0x0F);
+		}
+
 		#endregion
 
 		#region Interface Implementations

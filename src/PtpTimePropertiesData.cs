@@ -17,6 +17,22 @@ namespace Agilent.TMFramework.Lxi.Timing {
 			m_currentUtcOffset = -1;
 		}
 
+		/// <summary>
+		/// Decodes the TIME_PROPERTIES_DATA_SET data field.
+		/// </summary>
+		unsafe internal override void InitializeData(PtpMgmtHeaderPacket* packet) {
+			byte* data = packet->dataField;
+
+			m_currentUtcOffset = (Int16)PtpUtil.OctetToUInt64(data, 2);
+			m_leap61 = (data[2] & 0x01) != 0;
+			m_leap59 = (data[2] & 0x02) != 0;
+			m_currentUtcOffsetValid = (data[2] & 0x04) != 0;
+			m_ptpTimeScale = (data[2] & 0x08) != 0;
+			m_timeTraceable = (data[2] & 0x10) != 0;
+			m_frequencyTraceable = (data[2] & 0x20) != 0;
+			m_timeSource = (PtpTimeSource)data[3];
+		}
+
 		#endregion
 
 		#region Interface Implementations

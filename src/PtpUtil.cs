@@ -146,5 +146,45 @@ namespace Agilent.TMFramework.Lxi.Timing
 			return builder.ToString();
 		}
 
+		/// <summary>
+		/// Reads bufferLength (at most 8) octets as one big-endian unsigned number, the byte order
+		/// of every multi-octet PTP field.
+		/// </summary>
+		internal static unsafe UInt64 OctetToUInt64(byte* buffer, int bufferLength)
+		{
+			UInt64 value = 0;
+
+			for (int i = 0; i < bufferLength; i++)
+			{
+				value = (value << 8) | buffer[i];
+			}
+
+			return value;
+		}
+
+		/// <summary>
+		/// Reads a PTP TimeInterval (signed nanoseconds times 2^16) and returns it in seconds.
+		/// </summary>
+		internal static unsafe double OctetToTimeInterval(byte* buffer)
+		{
+			return (Int64)OctetToUInt64(buffer, 8) / 65536.0 / 1e9;
+		}
+
+		/// <summary>
+		/// Seconds part of a packet time stamp.
+		/// </summary>
+		internal static unsafe UInt64 TimeBaseSeconds(PtpTimestamp* timestamp)
+		{
+			return timestamp->seconds;
+		}
+
+		/// <summary>
+		/// Nanoseconds part of a packet time stamp.
+		/// </summary>
+		internal static unsafe UInt32 TimeBaseNanoSeconds(PtpTimestamp* timestamp)
+		{
+			return timestamp->nanoseconds;
+		}
+
 	}
 }

@@ -1,0 +1,33 @@
+using System;
+using Agilent.TMFramework.Lxi.Timing;
+
+namespace Example
+{
+    /// <summary>
+    /// Discovers the PTP clocks on an adapter and prints them.
+    /// Usage: Example [adapter name | IPv4 address | MAC address]
+    /// </summary>
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            PtpManager manager = (args.Length > 0) ? new PtpManager(args[0]) : new PtpManager();
+
+            using (manager)
+            {
+                manager.FindActiveDomains();
+                manager.UpdateClocks();
+
+                Console.WriteLine("Search domains: {0}", String.Join(", ", manager.SearchDomains));
+                foreach (PtpClock clock in manager.Clocks)
+                {
+                    Console.Write(clock);
+                }
+
+                PtpClock master = manager.FindMasterClock();
+                Console.WriteLine("Master clock: {0}", (master != null) ? master.DefaultData.ClockIdentity : "none");
+                Console.WriteLine("PtpTime.Now: {0}", PtpTime.Now);
+            }
+        }
+    }
+}
