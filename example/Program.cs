@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Agilent.TMFramework.Lxi.Timing;
 
 namespace Example
@@ -27,6 +28,13 @@ namespace Example
                 PtpClock master = manager.FindMasterClock();
                 Console.WriteLine("Master clock: {0}", (master != null) ? master.DefaultData.ClockIdentity : "none");
                 Console.WriteLine("PtpTime.Now: {0}", PtpTime.Now);
+
+                int received = 0;
+                manager.MessageReceived += delegate(Object sender, MessageReceivedEventArgs e)
+                {
+                    if (Interlocked.Increment(ref received) <= 4) Console.Write("Received:\n{0}", e.Message);
+                };
+                Console.WriteLine("WaitForSynchronization: {0}", manager.WaitForSynchronization(10, 1000000, 3));
             }
         }
     }

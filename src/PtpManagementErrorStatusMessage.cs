@@ -26,13 +26,29 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		internal PtpManagementErrorStatusMessage()
 		{
-			// These defaults hold until something assigns them, so an unfilled message reports
-			// NotSupported with "Uninitialized" as its text.
+			// These defaults hold until Initialize reads a received packet.
 			m_managementErrorId = PtpManagementErrorId.NotSupported;
 			m_displayData = "Uninitialized";
 			// Runs after the base constructor has set Management, so the error-status type
 			// replaces it.
 			TlvType = PtpTlvType.ManagementErrorStatus;
+		}
+
+		/// <summary>
+		/// Initializes the message from the received MANAGEMENT_ERROR_STATUS packet; the display
+		/// data (PTPText) may be missing.
+		/// </summary>
+		/// <param name="packet">The ptp packet received.</param>
+		unsafe internal new void Initialize(PtpMgmtHeaderPacket* packet)
+		{
+			base.Initialize(packet);
+
+			m_managementErrorId = (PtpManagementErrorId)packet->managementErrorId;
+			m_displayData = "";
+			if (packet->dataLength > 0)
+			{
+				m_displayData = PtpUtil.OctetToString(packet->dataField + 1, System.Math.Min(packet->dataField[0], packet->dataLength - 1));
+			}
 		}
 
 		/// <summary>

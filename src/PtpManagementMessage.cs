@@ -39,8 +39,8 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		internal PtpManagementMessage()
 		{
-			// No Initialize overload exists here, so the target port, hop counts and management id
-			// stay at these defaults.
+			// Initialize replaces the target port, hop counts and management id with the values
+			// of a received packet.
 			m_targetPortId = new PtpPortIdentity();
 			m_startingBoundaryHops = 0;
 			m_boundaryHops = 0;
@@ -49,6 +49,21 @@ namespace Agilent.TMFramework.Lxi.Timing
 			// Set here so every management message reports the Management TLV type; the
 			// error-status subclass then overwrites it.
 			TlvType = PtpTlvType.Management;
+		}
+
+		/// <summary>
+		/// Initializes the message from the received management packet.
+		/// </summary>
+		/// <param name="packet">The ptp packet received.</param>
+		unsafe internal void Initialize(PtpMgmtHeaderPacket* packet)
+		{
+			base.Initialize((PtpPacket*)packet);
+
+			m_targetPortId.ClockIdentity = PtpUtil.PtpUuidToString(packet->targetPortId.clockIdentity);
+			m_targetPortId.PortNumber = packet->targetPortId.portNumber;
+			m_startingBoundaryHops = packet->startingBoundaryHops;
+			m_boundaryHops = packet->boundaryHops;
+			m_managementId = (PtpManagementId)packet->managementId;
 		}
 
 		/// <summary>

@@ -390,19 +390,107 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
         }
 
+        /// <summary>
+        /// Builds the message of a received packet, hands it on and raises MessageReceived.
+        /// </summary>
         private unsafe void ProcessPacket(byte* wire, int length)
         {
-            PtpMgmtHeaderPacket packet;
-            PtpClock clock = null;
+            PtpMessage message = null;
 
-            if ((PtpMessageType)(wire[0] & 0x0F) != PtpMessageType.ManagementMessage)
+            switch ((PtpMessageType)(wire[0] & 0x0F))
+            {
+                case PtpMessageType.SyncMessage:
+                    {
+                        PtpSync_DelayReqPacket packet;
+                        PtpSync_DelayReqPacket.Decode(wire, &packet);
+                        PtpSyncMessage syncMessage = new PtpSyncMessage();
+                        syncMessage.Initialize(&packet);
+                        ProcessSyncMessage(syncMessage);
+                        message = syncMessage;
+                    }
+                    break;
+                case PtpMessageType.FollowUpMessage:
+                    {
+                        PtpFollowUpPacket packet;
+                        PtpFollowUpPacket.Decode(wire, &packet);
+                        PtpFollowUpMessage followUpMessage = new PtpFollowUpMessage();
+                        followUpMessage.Initialize(&packet);
+                        message = followUpMessage;
+                    }
+                    break;
+                case PtpMessageType.AnnounceMessage:
+                    {
+                        PtpAnnouncePacket packet;
+                        PtpAnnouncePacket.Decode(wire, &packet);
+                        PtpAnnounceMessage announceMessage = new PtpAnnounceMessage();
+                        announceMessage.Initialize(&packet);
+                        message = announceMessage;
+                    }
+                    break;
+                case PtpMessageType.ManagementMessage:
+                    {
+                        PtpMgmtHeaderPacket packet;
+                        PtpMgmtHeaderPacket.Decode(wire, length, &packet);
+                        if (packet.tlvType == (ushort)PtpTlvType.ManagementErrorStatus)
+                        {
+                            PtpManagementErrorStatusMessage errorMessage = new PtpManagementErrorStatusMessage();
+                            errorMessage.Initialize(&packet);
+                            message = errorMessage;
+                        }
+                        else
+                        {
+                            PtpManagementMessage managementMessage = new PtpManagementMessage();
+                            managementMessage.Initialize(&packet);
+                            message = managementMessage;
+                            ProcessManagementResponse(&packet);
+                        }
+                    }
+                    break;
+            }
+
+            if (message != null)
+            {
+                raise_MessageReceived(this, new MessageReceivedEventArgs(message, PtpTime.Now));
+            }
+        }
+
+        /// <summary>
+        /// While clock history is captured, hands the Sync to every clock of its domain and asks
+        /// that domain for its current data sets.
+        /// </summary>
+        private unsafe void ProcessSyncMessage(PtpSyncMessage syncMessage)
+        {
+            if (!m_captureClockHistory)
             {
                 return;
             }
 
-            PtpMgmtHeaderPacket.Decode(wire, length, &packet);
+            try
+            {
+                Monitor.Enter(m_clocks);
+                foreach (PtpClock clock in FindClocks(syncMessage.DomainNumber))
+                {
+                    clock.UpdateClockHistory(syncMessage);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_clocks);
+            }
 
-            if (packet.actionField != PtpProtocolManager.ActionResponse || packet.tlvType != (ushort)PtpTlvType.Management)
+            m_protocolManager->SendManagementMessage(syncMessage.DomainNumber, PtpClock.AllClocksId, PtpClock.AllPortsId,
+                PtpProtocolManager.ActionGet, PtpManagementId.CurrentDataSet, null);
+        }
+
+        /// <summary>
+        /// Hands a data set response to its clock, which is added while new clocks are taken
+        /// and its domain is searched.
+        /// </summary>
+        private unsafe void ProcessManagementResponse(PtpMgmtHeaderPacket* packet)
+        {
+            PtpClock clock = null;
+
+            if (packet->actionField != PtpProtocolManager.ActionResponse)
             {
                 return;
             }
@@ -411,18 +499,22 @@ namespace Agilent.TMFramework.Lxi.Timing
             {
                 Monitor.Enter(m_clocks);
 
-                clock = FindClock(packet.header.sourcePortId.clockIdentity);
-                if (clock == null && m_addNewClocks && m_searchDomains.Contains(packet.header.domainNumber))
+                clock = FindClock(packet->header.sourcePortId.clockIdentity);
+                if (clock == null && m_addNewClocks && m_searchDomains.Contains(packet->header.domainNumber))
                 {
                     clock = new PtpClock(this);
-                    clock.SetClockUuidFromPacket(packet.header.sourcePortId.clockIdentity);
+                    clock.SetClockUuidFromPacket(packet->header.sourcePortId.clockIdentity);
                     m_clocks.Add(clock);
                 }
 
                 if (clock != null)
                 {
                     clock.ClockDiscovered = true;
-                    clock.ProcessManagementResponse(&packet);
+                    clock.ProcessManagementResponse(packet);
+                    if (m_captureClockHistory && packet->managementId == (ushort)PtpManagementId.CurrentDataSet)
+                    {
+                        clock.UpdateClockHistory(clock.CurrentData);
+                    }
                 }
             }
             finally
