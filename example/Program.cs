@@ -6,7 +6,7 @@ namespace Example
 {
     /// <summary>
     /// Discovers the PTP clocks on an adapter and prints them.
-    /// Usage: Example [adapter name | IPv4 address | MAC address]
+    /// Usage: Example [adapter name | IPv4 address | MAC address] [clock identity priority1]
     /// </summary>
     class Program
     {
@@ -35,6 +35,13 @@ namespace Example
                     if (Interlocked.Increment(ref received) <= 4) Console.Write("Received:\n{0}", e.Message);
                 };
                 Console.WriteLine("WaitForSynchronization: {0}", manager.WaitForSynchronization(10, 1000000, 3));
+
+                if (args.Length > 2)
+                {
+                    manager.FindClock(args[1]).SetPriority1(Byte.Parse(args[2]));
+                    manager.UpdateClocks();
+                    Console.Write(manager.FindClock(args[1]));
+                }
             }
         }
     }

@@ -201,14 +201,14 @@ namespace Agilent.TMFramework.Lxi.Timing
         }
 
         /// <summary>
-        /// Sends a SET of priority1 or priority2 to this clock in its domain.
+        /// Sends a SET of priority1 or priority2 to this clock's port in its domain.
         /// </summary>
         private unsafe void SendSetPriority(byte priority, PtpMgmtTlvIdType id)
         {
             // The data field is the priority and one reserved octet.
             byte[] dataField = new byte[2] { priority, 0 };
 
-            parent.ProtocolManager->SendManagementMessage(m_defaultData.DomainNumber, m_clockUuid, s_allPortsId,
+            parent.ProtocolManager->SendManagementMessage(m_defaultData.DomainNumber, m_clockUuid, m_portData.PortIdentity.PortNumber,
                 PtpProtocolManager.ActionSet, (PtpManagementId)id, dataField);
         }
 
