@@ -46,7 +46,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         // history data used in computing sync state
         private List<PtpClockHistory> m_clockHistory;
         /// <summary>
-        /// This field is not used to trim the queue.
+        /// The queue is trimmed to this many entries.
         /// </summary>
         public static int MaxHistoryEntries = 30;    // 30 seconds at a time
         private PtpManager parent;
@@ -317,8 +317,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                 // push the sync status entry into the history queue
                 m_clockHistory.Insert(0, clockHistoryObject);
 
-                // only keep the most recent 30 seconds worth of data
-                if (m_clockHistory.Count > 30)
+                // only keep the most recent MaxHistoryEntries entries
+                while (m_clockHistory.Count > MaxHistoryEntries)
                 {
                     // remove the oldest entry
                     m_clockHistory.RemoveAt(m_clockHistory.Count - 1);
@@ -429,8 +429,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             description.AppendFormat("\r\n");
 
             description.AppendFormat("Parent Clock Identity: {0}\r\n", m_parentData.ParentPortIdentity.ClockIdentity);
-            // This line prints the parent port identity, the same value as the line above.
-            description.AppendFormat("GM Clock Identity: {0}\r\n", m_parentData.ParentPortIdentity.ClockIdentity);
+            description.AppendFormat("GM Clock Identity: {0}\r\n", m_parentData.GrandmasterIdentity);
             if (m_parentData.UsableParentStats == true)
             {
                 description.AppendFormat("Parent Observed Variance: {0}\r\n", m_parentData.ObservedParentScaledLogVariance);
@@ -859,7 +858,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                 clockHistoryObject = entry;
                 // Each history entry is cloned so that later changes to this clock's history
                 // objects do not show in the copy.
-                newClk.AddHistoryObjectToQueue((PtpClockHistory)clockHistoryObject.Clone());
+                // Appended in order, so the copy stays newest first.
+                newClk.m_clockHistory.Add((PtpClockHistory)clockHistoryObject.Clone());
             }
 
             newClk.m_defaultData       = (PtpDefaultData)m_defaultData.Clone();

@@ -202,9 +202,8 @@ namespace Agilent.TMFramework.Lxi.Timing
 				count += 50;
 			}
 
-			// This returns true while ReferenceCount is still zero, which means true on timeout
-			// and false as soon as a reference exists.
-			return HighResolutionClock.ReferenceCount == 0;
+			// Success means the clock has a reference; a time-out returns false.
+			return HighResolutionClock.ReferenceCount != 0;
 
 		}
 

@@ -754,11 +754,9 @@ namespace Agilent.TMFramework.Lxi.Timing
                         clock.IsSynchronized(syncThresholdNanoSeconds, syncThresholdCount) == ClockSyncStatus.InsufficientInformation)
                     {
                         // The next sleep is 2^LogMeanSyncInterval seconds of the last lagging
-                        // clock. For example, 0 gives 1000 ms and -3 gives 0.125 truncated to 0,
-                        // then 0 ms, so the loop polls without pausing. When no clock lags, the
-                        // 2000 ms default or the previous value is used.
-                        sleepTime = (uint)Math.Pow(2, (double)clock.PortData.LogMeanSyncInterval);
-                        sleepTime = sleepTime * 1000;
+                        // clock. For example, 0 gives 1000 ms and -3 gives 125 ms. When no clock
+                        // lags, the 2000 ms default or the previous value is used.
+                        sleepTime = (uint)(Math.Pow(2, (double)clock.PortData.LogMeanSyncInterval) * 1000);
                         result = false;
                     }
                 }

@@ -54,10 +54,11 @@ namespace Agilent.TMFramework.Lxi.Timing {
 			PtpParentData clone = null;
 
 			clone = (PtpParentData)this.MemberwiseClone();
-			// Clone gives the parent port identity a new object but copies only its ClockIdentity,
-			// so any other fields of that identity are left at their defaults.
+			// Clone gives the parent port identity a new object with the same clock identity and
+			// port number.
 			clone.m_parentPortIdentity = new PtpPortIdentity();
 			clone.m_parentPortIdentity.ClockIdentity = this.m_parentPortIdentity.ClockIdentity;
+			clone.m_parentPortIdentity.PortNumber = this.m_parentPortIdentity.PortNumber;
 			clone.m_grandmasterIdentity = this.m_grandmasterIdentity;
 
 			return (clone);

@@ -49,10 +49,11 @@ namespace Agilent.TMFramework.Lxi.Timing {
 
 			clone = (PtpPortData)this.MemberwiseClone();
 
-			// Clone gives the port identity a new object with only ClockIdentity copied, so the
-			// clone does not share the original's identity object.
+			// Clone gives the port identity a new object, so the clone does not share the
+			// original's identity object.
 			clone.m_portIdentity = new PtpPortIdentity();
 			clone.m_portIdentity.ClockIdentity = this.m_portIdentity.ClockIdentity;
+			clone.m_portIdentity.PortNumber = this.m_portIdentity.PortNumber;
 
 			return (clone);
 		}

@@ -242,11 +242,11 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             // The input DateTime of "utcTime" is before January 1972.
             // Calculate MJD
-            TimeSpan sinceJan1_1972_utc = utcTime - s_jan1_1972_utc;
-            // The day count since 1972 is turned into a shifted day number for the fit. For
-            // example, 1 Jan 1970 gives -731 + 40587 - 39126 = 730, and the fit then returns
-            // 0.002592 × 730 + 4.21317 ≈ 6.105.
-            double mjd = sinceJan1_1972_utc.Days + s_mjdPtpEpoch - s_mjdDayAdjust;
+            TimeSpan sinceEpoch = utcTime - s_ptpEpoch;
+            // The day count since 1970 is turned into a shifted day number for the fit. For
+            // example, 1 Jan 1970 gives 0 + 40587 - 39126 = 1461, and the fit then returns
+            // 0.002592 × 1461 + 4.21317 = 8.000082.
+            double mjd = sinceEpoch.Days + s_mjdPtpEpoch - s_mjdDayAdjust;
             // Return linear fit
             return s_mjdScale * mjd + s_mjdOffset;
         }
