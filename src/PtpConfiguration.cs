@@ -61,6 +61,28 @@ namespace Agilent.TMFramework.Lxi.Timing
 		}
 
 		/// <summary>
+		/// Read by PtpManager: true under a test configuration.
+		/// </summary>
+		internal Boolean IsTestConfig
+		{
+			get
+			{
+				return m_testConfig;
+			}
+		}
+
+		/// <summary>
+		/// Read by PtpManager under a test configuration: the protocol manager handed in.
+		/// </summary>
+		internal unsafe PtpProtocolManager* HandedInProtocolManager
+		{
+			get
+			{
+				return m_testProtocolManager;
+			}
+		}
+
+		/// <summary>
 		/// Allows the test environment to set a reference to the ptpPClockData object.
 		/// </summary>
 		protected unsafe void* TestProtocolManager

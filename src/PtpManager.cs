@@ -325,7 +325,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
         /// <summary>
         /// Creates the collections and locks, the default search domain 0, the protocol manager on
-        /// the adapter and the read thread.
+        /// the adapter (or takes the one of a test configuration) and the read thread.
         /// </summary>
         private unsafe void Initialize()
         {
@@ -339,8 +339,17 @@ namespace Agilent.TMFramework.Lxi.Timing
             m_messageReceivedMarshallerLock = new Object();
             m_OnMessageReceivedDelegate = new SendOrPostCallback(OnMessageReceived);
 
-            m_protocolManager = PtpProtocolManager.Create();
-            m_protocolManager->initializeNetProtocol(m_adapterAddress);
+            // A test configuration hands in a protocol manager that its test has opened.
+            PtpConfiguration configuration = PtpConfiguration.GetConfiguration();
+            if (configuration.IsTestConfig)
+            {
+                m_protocolManager = configuration.HandedInProtocolManager;
+            }
+            else
+            {
+                m_protocolManager = PtpProtocolManager.Create();
+                m_protocolManager->initializeNetProtocol(m_adapterAddress);
+            }
 
             m_readThread = new Thread(new ThreadStart(ReadPackets));
             m_readThread.IsBackground = true;
