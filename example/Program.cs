@@ -29,6 +29,9 @@ namespace Example
                 Console.WriteLine("Master clock: {0}", (master != null) ? master.DefaultData.ClockIdentity : "none");
                 Console.WriteLine("PtpTime.Now: {0}", PtpTime.Now);
 
+                manager.GetInstrumentHostNames();
+                foreach (PtpClock clock in manager.Clocks) Console.WriteLine("Friendly name: {0}", clock.FriendlyName);
+
                 int received = 0;
                 manager.MessageReceived += delegate(Object sender, MessageReceivedEventArgs e)
                 {

@@ -1,5 +1,6 @@
 #!/bin/bash
-# Stand-in for the instrument LAN: network namespaces on one bridge with real PTP clocks from linuxptp (ptp4l) and ptpd (see shared/ENVIRONMENT.md).
+# Stand-in for the instrument LAN: network namespaces on one bridge with real PTP clocks from linuxptp
+# (ptp4l) and ptpd, and the VXI-11 responder of the instrument in ptp-gm (see shared/ENVIRONMENT.md).
 # Usage (as root): bash stubs/ptp-lan.sh start|stop
 set -u
 RUN=/run/ptp-lan
@@ -21,6 +22,7 @@ stop() {
     ip netns del "$n" 2>/dev/null
   done
   ip link del "$BR" 2>/dev/null
+  rm -rf /etc/netns/ptp-mgr
   return 0
 }
 
@@ -58,6 +60,10 @@ start() {
   bg ptp4l-d3 ptp-d3 ptp4l -i ptp-d3 -S -4 --domainNumber 3 --free_running 1 --uds_address "$RUN/ptp4l-d3.sock" -m
   bg ptpd-sl ptp-sl ptpd -C -i ptp-sl -s -n --ptpengine:management_set_enable=Y \
     --global:lock_directory="$RUN" --global:status_file="$RUN/ptpd.status"
+  # The instrument's VXI-11 portmapper in ptp-gm, and its name for the reverse lookup in ptp-mgr.
+  bg vxi11 ptp-gm python3 "$(dirname "$0")/vxi11-responder.py"
+  mkdir -p /etc/netns/ptp-mgr
+  printf '127.0.0.1\tlocalhost\n::1\t\tlocalhost ip6-localhost ip6-loopback\n%s\tgm-instrument\n' "${IP[ptp-gm]}" >/etc/netns/ptp-mgr/hosts
   set +e
   for _ in $(seq 60); do
     if ip netns exec ptp-mgr pmc -4 -i ptp-mgr -b 0 'GET PORT_DATA_SET' 2>/dev/null |

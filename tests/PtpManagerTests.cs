@@ -99,5 +99,28 @@ namespace Agilent.TMFramework.Lxi.Timing.Tests
                 new System.Net.Sockets.UdpClient(320).Dispose();
             }
         }
+    
+        [Fact]
+        public void GetInstrumentHostNamesNamesTheGrandmaster()
+        {
+            using (PtpManager manager = new PtpManager(InstrumentLan.Adapter))
+            {
+                System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+                manager.GetInstrumentHostNames();
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0, 0.5);
+
+                manager.AddSearchDomain(3);
+                manager.UpdateClocks();
+                manager.GetInstrumentHostNames();
+
+                PtpClock master = manager.FindClock("gm-instrument");
+                Assert.Equal(InstrumentLan.Grandmaster, master.DefaultData.ClockIdentity);
+                Assert.Equal("gm-instrument", master.FriendlyName);
+                Assert.Equal("gm-instrument", master.InstrumentHostName);
+                Assert.Contains("Instrument Host Name: gm-instrument", master.ToString());
+                Assert.Equal(InstrumentLan.Slave, manager.FindClock(InstrumentLan.Slave).FriendlyName);
+                Assert.Equal(InstrumentLan.Domain3Clock, manager.FindClock(InstrumentLan.Domain3Clock).FriendlyName);
+            }
+        }
     }
 }

@@ -149,14 +149,6 @@ namespace Agilent.TMFramework.Connectivity
         }
 
         /// <summary>
-        /// The address in dotted-decimal form.
-        /// </summary>
-        public override string ToString()
-        {
-            return this.m_address.ToString();
-        }
-
-        /// <summary>
         /// Parses "aa:bb:cc:dd:ee:ff"; null when malformed or all zero (incomplete entry).
         /// </summary>
         private static byte[] ParseMacAddress(string text)
