@@ -130,6 +130,16 @@ namespace Agilent.TMFramework.Lxi.Timing
         }
 
         /// <summary>
+        /// Decodes a ClockQuality field: clockClass, clockAccuracy, offsetScaledLogVariance.
+        /// </summary>
+        internal unsafe void InitializeData(byte* data)
+        {
+            m_clockClass = data[0];
+            m_clockAccuracy = (PtpClockAccuracy)data[1];
+            m_offsetScaledLogVariance = (ushort)PtpUtil.OctetToUInt64(data + 2, 2);
+        }
+
+        /// <summary>
         /// Gets string representation of this object.
         /// </summary>
         /// <returns></returns>

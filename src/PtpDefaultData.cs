@@ -29,9 +29,7 @@ namespace Agilent.TMFramework.Lxi.Timing {
 			m_slaveOnly = (data[0] & 0x02) != 0;
 			m_numberPorts = (Int16)PtpUtil.OctetToUInt64(data + 2, 2);
 			m_priority1 = data[4];
-			m_clockQuality.ClockClass = data[5];
-			m_clockQuality.ClockAccuracy = (PtpClockAccuracy)data[6];
-			m_clockQuality.OffsetScaledLogVariance = (ushort)PtpUtil.OctetToUInt64(data + 7, 2);
+			m_clockQuality.InitializeData(data + 5);
 			m_priority2 = data[9];
 			m_clockIdentity = PtpUtil.PtpUuidToString(data + 10);
 			m_domainNumber = data[18];

@@ -531,6 +531,14 @@ namespace Agilent.TMFramework.Lxi.Timing
                 Monitor.Exit(m_clocks);
             }
 
+            RestartResponseTimeout();
+        }
+
+        /// <summary>
+        /// Notes the time of the last response (or request), from which UpdateClocks waits.
+        /// </summary>
+        private void RestartResponseTimeout()
+        {
             try
             {
                 Monitor.Enter(m_lastResponseTimeoutSync);
@@ -557,15 +565,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             ResetClockInformation();
             m_addNewClocks = true;
 
-            try
-            {
-                Monitor.Enter(m_lastResponseTimeoutSync);
-                m_lastResponseTimeout = Environment.TickCount;
-            }
-            finally
-            {
-                Monitor.Exit(m_lastResponseTimeoutSync);
-            }
+            RestartResponseTimeout();
 
             foreach (byte domain in m_searchDomains)
             {

@@ -35,9 +35,7 @@ namespace Agilent.TMFramework.Lxi.Timing {
 			m_observedParentScaledLogVariance = (Int16)PtpUtil.OctetToUInt64(data + 12, 2);
 			m_observedParentClockPhaseChangeRate = (Int32)PtpUtil.OctetToUInt64(data + 14, 4);
 			m_grandmasterPriority1 = data[18];
-			m_grandmasterClockQuality.ClockClass = data[19];
-			m_grandmasterClockQuality.ClockAccuracy = (PtpClockAccuracy)data[20];
-			m_grandmasterClockQuality.OffsetScaledLogVariance = (ushort)PtpUtil.OctetToUInt64(data + 21, 2);
+			m_grandmasterClockQuality.InitializeData(data + 19);
 			m_grandmasterPriority2 = data[23];
 			m_grandmasterIdentity = PtpUtil.PtpUuidToString(data + 24);
 		}

@@ -2,9 +2,9 @@
 // members the PTP manager calls (PtpManager.GetInstrumentHostNames).
 
 using System;
-using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace Agilent.TMFramework.Connectivity
@@ -57,61 +57,27 @@ namespace Agilent.TMFramework.Connectivity
         /// <returns>True when a complete entry with a non-zero MAC address was found.</returns>
         public bool LookupMacAddress()
         {
-            string[] lines;
+            string[] lines = File.ReadAllLines(ArpTablePath);
             string[] columns;
-            IPAddress rowAddress;
-            string flagsText;
-            int flags;
             byte[] mac;
-            int i;
 
-            try
-            {
-                lines = File.ReadAllLines(ArpTablePath);
-            }
-            catch (IOException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
-
-            // Columns: IP address, HW type, Flags, HW address, Mask, Device; line 0 is the header.
-            for (i = 1; i < lines.Length; i++)
+            // Columns: IP address, HW type, Flags (0x.. hex), HW address, Mask, Device; line 0 is
+            // the header.
+            for (int i = 1; i < lines.Length; i++)
             {
                 columns = lines[i].Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (columns.Length < 4)
-                {
-                    continue;
-                }
-
-                if (!IPAddress.TryParse(columns[0], out rowAddress) || !rowAddress.Equals(this.m_address))
-                {
-                    continue;
-                }
-
-                flagsText = columns[2];
-                if (flagsText.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                {
-                    flagsText = flagsText.Substring(2);
-                }
-
-                if (!Int32.TryParse(flagsText, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out flags) ||
-                    (flags & ArpFlagComplete) == 0)
+                if (columns.Length < 4 || columns[0] != this.m_address.ToString() ||
+                    (Convert.ToInt32(columns[2], 16) & ArpFlagComplete) == 0)
                 {
                     continue;
                 }
 
                 mac = ParseMacAddress(columns[3]);
-                if (mac == null)
+                if (mac != null)
                 {
-                    continue;
+                    this.m_macAddress = mac;
+                    return true;
                 }
-
-                this.m_macAddress = mac;
-                return true;
             }
 
             return false;
@@ -153,35 +119,15 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         private static byte[] ParseMacAddress(string text)
         {
-            string[] parts;
-            byte[] mac;
-            bool nonZero;
-            int i;
+            PhysicalAddress address;
 
-            parts = text.Split(':');
-            if (parts.Length != 6)
+            if (!PhysicalAddress.TryParse(text, out address) || address.GetAddressBytes().Length != 6 ||
+                Array.TrueForAll(address.GetAddressBytes(), b => b == 0))
             {
                 return null;
             }
 
-            mac = new byte[6];
-            nonZero = false;
-
-            for (i = 0; i < 6; i++)
-            {
-                if (parts[i].Length != 2 ||
-                    !Byte.TryParse(parts[i], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out mac[i]))
-                {
-                    return null;
-                }
-
-                if (mac[i] != 0)
-                {
-                    nonZero = true;
-                }
-            }
-
-            return nonZero ? mac : null;
+            return address.GetAddressBytes();
         }
     }
 }

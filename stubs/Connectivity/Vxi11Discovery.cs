@@ -2,6 +2,7 @@
 // members the PTP manager calls (PtpManager.GetInstrumentHostNames).
 
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -16,23 +17,6 @@ namespace Agilent.TMFramework.Connectivity
     public class Vxi11Discovery
     {
         private const int PortmapperPort = 111;
-        private const UInt32 PortmapperProgram = 100000;
-        private const UInt32 PortmapperVersion = 2;
-        private const UInt32 PortmapperProcGetPort = 3;
-        private const UInt32 Vxi11CoreProgram = 395183;
-        private const UInt32 Vxi11CoreVersion = 1;
-        private const UInt32 IpProtoTcp = 6;
-        private const UInt32 RpcVersion = 2;
-        private const UInt32 MsgTypeCall = 0;
-        private const UInt32 MsgTypeReply = 1;
-        private const UInt32 ReplyStatAccepted = 0;
-        private const UInt32 AcceptStatSuccess = 0;
-        private const UInt32 AuthNull = 0;
-
-        /// <summary>
-        /// Longest opaque body an RPC verifier may carry (RFC 5531).
-        /// </summary>
-        private const int MaxAuthBytes = 400;
 
         /// <summary>
         /// How long, in total, replies are collected after the calls are sent.
@@ -45,74 +29,40 @@ namespace Agilent.TMFramework.Connectivity
         /// Broadcasts one portmapper GETPORT call for VXI-11 core (TCP) on the subnet of every
         /// up, non-loopback IPv4 interface address and collects the replies for about a second.
         /// </summary>
-        /// <returns>One entry per distinct IPv4 address that answered with a non-zero port;
-        /// an empty array when nobody answered.</returns>
+        /// <returns>One entry per IPv4 address that answered with a non-zero port; an empty
+        /// array when nobody answered.</returns>
         public IPAddressEX[] GetLocalServers()
         {
-            List<IPAddress> broadcasts;
-            List<IPAddress> servers;
-            List<IPAddressEX> result;
-            Socket socket;
+            List<IPAddress> servers = new List<IPAddress>();
+            List<IPAddressEX> result = new List<IPAddressEX>();
+            byte[] buffer = new byte[1500];
             UInt32 xid;
             byte[] call;
-            byte[] buffer;
             EndPoint from;
-            IPAddress server;
             DateTime deadline;
             int remaining;
             int received;
-            int i;
-
-            broadcasts = GetBroadcastAddresses();
-            servers = new List<IPAddress>();
-            result = new List<IPAddressEX>();
-
-            if (broadcasts.Count == 0)
-            {
-                return result.ToArray();
-            }
 
             lock (m_random)
             {
                 xid = (UInt32)m_random.Next();
             }
-
             call = BuildGetPortCall(xid);
-            buffer = new byte[1500];
 
-            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            try
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 socket.EnableBroadcast = true;
                 socket.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-                for (i = 0; i < broadcasts.Count; i++)
+                foreach (IPAddress broadcast in GetBroadcastAddresses())
                 {
-                    try
-                    {
-                        socket.SendTo(call, new IPEndPoint(broadcasts[i], PortmapperPort));
-                    }
-                    catch (SocketException)
-                    {
-                        // This subnet cannot be reached right now; the others still count.
-                    }
+                    socket.SendTo(call, new IPEndPoint(broadcast, PortmapperPort));
                 }
 
                 deadline = DateTime.UtcNow.AddMilliseconds(ReplyWindowMilliseconds);
-
-                while (true)
+                while ((remaining = (int)(deadline - DateTime.UtcNow).TotalMilliseconds) > 0 &&
+                    socket.Poll(remaining * 1000, SelectMode.SelectRead))
                 {
-                    remaining = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
-                    if (remaining <= 0)
-                    {
-                        break;
-                    }
-
-                    if (!socket.Poll(remaining * 1000, SelectMode.SelectRead))
-                    {
-                        break;
-                    }
-
                     from = new IPEndPoint(IPAddress.Any, 0);
                     try
                     {
@@ -124,27 +74,13 @@ namespace Agilent.TMFramework.Connectivity
                         continue;
                     }
 
-                    if (!IsServerReply(buffer, received, xid))
-                    {
-                        continue;
-                    }
-
-                    server = ((IPEndPoint)from).Address;
-                    if (server.IsIPv4MappedToIPv6)
-                    {
-                        server = server.MapToIPv4();
-                    }
-
-                    if (!servers.Contains(server))
+                    IPAddress server = ((IPEndPoint)from).Address;
+                    if (IsServerReply(buffer, received, xid) && !servers.Contains(server))
                     {
                         servers.Add(server);
                         result.Add(new IPAddressEX(server));
                     }
                 }
-            }
-            finally
-            {
-                socket.Close();
             }
 
             return result.ToArray();
@@ -156,27 +92,9 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         private static List<IPAddress> GetBroadcastAddresses()
         {
-            List<IPAddress> broadcasts;
-            NetworkInterface[] interfaces;
-            IPAddress broadcast;
-            byte[] address;
-            byte[] mask;
-            byte[] bytes;
-            int i;
-            int k;
+            List<IPAddress> broadcasts = new List<IPAddress>();
 
-            broadcasts = new List<IPAddress>();
-
-            try
-            {
-                interfaces = NetworkInterface.GetAllNetworkInterfaces();
-            }
-            catch (NetworkInformationException)
-            {
-                return broadcasts;
-            }
-
-            foreach (NetworkInterface nic in interfaces)
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
             {
                 if (nic.OperationalStatus != OperationalStatus.Up ||
                     nic.NetworkInterfaceType == NetworkInterfaceType.Loopback)
@@ -186,37 +104,20 @@ namespace Agilent.TMFramework.Connectivity
 
                 foreach (UnicastIPAddressInformation info in nic.GetIPProperties().UnicastAddresses)
                 {
-                    if (info.Address.AddressFamily != AddressFamily.InterNetwork ||
-                        IPAddress.IsLoopback(info.Address) ||
-                        info.IPv4Mask == null)
+                    if (info.Address.AddressFamily != AddressFamily.InterNetwork || info.IPv4Mask == null)
                     {
                         continue;
                     }
 
-                    address = info.Address.GetAddressBytes();
-                    mask = info.IPv4Mask.GetAddressBytes();
-                    if (mask.Length != 4)
+                    byte[] bytes = info.Address.GetAddressBytes();
+                    byte[] mask = info.IPv4Mask.GetAddressBytes();
+                    for (int k = 0; k < 4; k++)
                     {
-                        continue;
+                        bytes[k] = (byte)(bytes[k] | ~mask[k]);
                     }
 
-                    bytes = new byte[4];
-                    for (k = 0; k < 4; k++)
-                    {
-                        bytes[k] = (byte)(address[k] | ~mask[k]);
-                    }
-
-                    broadcast = new IPAddress(bytes);
-
-                    for (i = 0; i < broadcasts.Count; i++)
-                    {
-                        if (broadcasts[i].Equals(broadcast))
-                        {
-                            break;
-                        }
-                    }
-
-                    if (i == broadcasts.Count)
+                    IPAddress broadcast = new IPAddress(bytes);
+                    if (!broadcasts.Contains(broadcast))
                     {
                         broadcasts.Add(broadcast);
                     }
@@ -227,101 +128,47 @@ namespace Agilent.TMFramework.Connectivity
         }
 
         /// <summary>
-        /// Builds the RPC CALL: portmapper v2 GETPORT, AUTH_NULL credential and verifier,
-        /// arguments VXI-11 core program, version 1, TCP, port 0.
+        /// Builds the RPC CALL, all XDR words: xid, CALL 0, rpcvers 2, portmapper 100000 v2,
+        /// GETPORT 3, AUTH_NULL credential and verifier, then VXI-11 core 395183 v1, TCP 6, port 0.
         /// </summary>
         private static byte[] BuildGetPortCall(UInt32 xid)
         {
-            byte[] call;
-            int offset;
+            UInt32[] words = new UInt32[] { xid, 0, 2, 100000, 2, 3, 0, 0, 0, 0, 395183, 1, 6, 0 };
+            byte[] call = new byte[words.Length * 4];
 
-            call = new byte[56];
-            offset = 0;
-
-            offset = PutUInt32(call, offset, xid);
-            offset = PutUInt32(call, offset, MsgTypeCall);
-            offset = PutUInt32(call, offset, RpcVersion);
-            offset = PutUInt32(call, offset, PortmapperProgram);
-            offset = PutUInt32(call, offset, PortmapperVersion);
-            offset = PutUInt32(call, offset, PortmapperProcGetPort);
-            offset = PutUInt32(call, offset, AuthNull);   // credential flavor
-            offset = PutUInt32(call, offset, 0);          // credential length
-            offset = PutUInt32(call, offset, AuthNull);   // verifier flavor
-            offset = PutUInt32(call, offset, 0);          // verifier length
-            offset = PutUInt32(call, offset, Vxi11CoreProgram);
-            offset = PutUInt32(call, offset, Vxi11CoreVersion);
-            offset = PutUInt32(call, offset, IpProtoTcp);
-            offset = PutUInt32(call, offset, 0);          // port (ignored by GETPORT)
+            for (int i = 0; i < words.Length; i++)
+            {
+                BinaryPrimitives.WriteUInt32BigEndian(call.AsSpan(i * 4), words[i]);
+            }
 
             return call;
         }
 
         /// <summary>
         /// True when the datagram is an accepted, successful REPLY to our call (same xid)
-        /// carrying a non-zero port.
+        /// carrying a non-zero port: xid, REPLY 1, MSG_ACCEPTED 0, verifier (flavor, length,
+        /// body padded to 4 bytes), SUCCESS 0, port.
         /// </summary>
         private static bool IsServerReply(byte[] data, int length, UInt32 xid)
         {
-            UInt32 verifierLength;
-            int offset;
-
-            // xid, msg_type, reply_stat, verifier flavor and length.
-            if (length < 20)
+            if (length < 28 || GetUInt32(data, 0) != xid || GetUInt32(data, 4) != 1 || GetUInt32(data, 8) != 0)
             {
                 return false;
             }
 
-            if (GetUInt32(data, 0) != xid ||
-                GetUInt32(data, 4) != MsgTypeReply ||
-                GetUInt32(data, 8) != ReplyStatAccepted)
+            UInt32 verifierLength = GetUInt32(data, 16);
+            if (verifierLength > 400 || length < 28 + ((verifierLength + 3) & ~3u))
             {
                 return false;
             }
 
-            verifierLength = GetUInt32(data, 16);
-            if (verifierLength > MaxAuthBytes)
-            {
-                return false;
-            }
-
-            // The opaque verifier body is padded to a multiple of 4 bytes.
-            offset = 20 + (int)((verifierLength + 3) & ~3u);
-
-            // accept_stat and port.
-            if (length < offset + 8)
-            {
-                return false;
-            }
-
-            if (GetUInt32(data, offset) != AcceptStatSuccess)
-            {
-                return false;
-            }
-
-            return GetUInt32(data, offset + 4) != 0;
+            int offset = 20 + (int)((verifierLength + 3) & ~3u);
+            return GetUInt32(data, offset) == 0 && GetUInt32(data, offset + 4) != 0;
         }
 
-        /// <summary>
-        /// Writes an XDR unsigned int (big-endian) and returns the offset after it.
-        /// </summary>
-        private static int PutUInt32(byte[] data, int offset, UInt32 value)
-        {
-            data[offset] = (byte)(value >> 24);
-            data[offset + 1] = (byte)(value >> 16);
-            data[offset + 2] = (byte)(value >> 8);
-            data[offset + 3] = (byte)value;
-            return offset + 4;
-        }
-
-        /// <summary>
-        /// Reads an XDR unsigned int (big-endian).
-        /// </summary>
         private static UInt32 GetUInt32(byte[] data, int offset)
         {
-            return ((UInt32)data[offset] << 24) |
-                   ((UInt32)data[offset + 1] << 16) |
-                   ((UInt32)data[offset + 2] << 8) |
-                   (UInt32)data[offset + 3];
+            return BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(offset));
         }
     }
 }
