@@ -460,7 +460,11 @@ namespace Agilent.TMFramework.Lxi.Timing
                 {
                     // The registry base directory is tried first. It is concatenated directly with
                     // the name, so it must end with a path separator.
-                    registryKey = Registry.LocalMachine.OpenSubKey(s_IOLS_Key);
+                    // Only Windows has a registry; elsewhere the lookups below are tried alone.
+                    if (OperatingSystem.IsWindows())
+                    {
+                        registryKey = Registry.LocalMachine.OpenSubKey(s_IOLS_Key);
+                    }
 
                     if (registryKey != null)
                     {
@@ -475,8 +479,9 @@ namespace Agilent.TMFramework.Lxi.Timing
                             return path;
                         }
                     }
+                    // The CodeBase is a file URI; its local path is the library's own full path.
                     dllDirectory = Assembly.GetExecutingAssembly().CodeBase;
-                    dllDirectory = dllDirectory.Substring(8);
+                    dllDirectory = new Uri(dllDirectory).LocalPath;
                     path = dllDirectory;
                     if (File.Exists(string.Format("{0}.config", path)))
                     {

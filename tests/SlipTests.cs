@@ -21,6 +21,13 @@ namespace Agilent.TMFramework.Lxi.Timing.Tests
         }
 
         [Fact]
+        public void DatesAfter2017TakeTheLeapSecondsOfTheShippedSettingsFile()
+        {
+            // 1483228800 UTC seconds plus 37 leap seconds; the built-in table stops at 33.
+            Assert.Equal(1483228837UL, PtpTime.FromUtcTime(new DateTime(2017, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Seconds);
+        }
+
+        [Fact]
         public void WaitForAccuracySucceedsOnceTheClockHasAReference()
         {
             Assert.True(new PtpLocalHighResolutionClock().WaitForAccuracy(5000));
