@@ -15,20 +15,22 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// thread that obtained it.
         /// </summary>
         [DllImport("Kernel32.dll", EntryPoint = "GetCurrentThread")]
-        private static extern int GetCurrentThread();
+        private static extern IntPtr GetCurrentThread();
 
         /// <summary>
         /// Returns the previous affinity mask, which is what RestoreMyThreadAffinity puts back.
         /// </summary>
         [DllImport("Kernel32.dll", EntryPoint = "SetThreadAffinityMask")]
-        private static extern int SetThreadAffinityMask(int hThread, int dwThreadAffinityMask);
+        private static extern UIntPtr SetThreadAffinityMask(IntPtr hThread, UIntPtr dwThreadAffinityMask);
 
         /// <summary>
-        /// Shared by every caller, so two threads pinning at once overwrite each other's saved mask
-        /// and thread value.
+        /// Each thread keeps its own saved mask and thread value, so two threads pinning at once
+        /// each restore their own mask.
         /// </summary>
-        private static int m_oldAffinity;
-        private static int m_oldThread;
+        [ThreadStatic]
+        private static UIntPtr m_oldAffinity;
+        [ThreadStatic]
+        private static IntPtr m_oldThread;
 
         static ThreadAffinity()
         {
@@ -40,16 +42,16 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         internal static void SetMyThreadAffinity()
         {
-            int affinity = 1;          //Run this thread on CPU 1 (first CPU)
+            UIntPtr affinity = new UIntPtr(1);          //Run this thread on CPU 1 (first CPU)
             m_oldThread = ThreadAffinity.GetCurrentThread();
             m_oldAffinity = ThreadAffinity.SetThreadAffinityMask(m_oldThread, affinity);
         }
 
         internal static void RestoreMyThreadAffinity()
         {
-            int thread = ThreadAffinity.GetCurrentThread();
-            // Restores only when the handle matches the one saved; GetCurrentThread returns the
-            // same pseudo-handle on every thread, so this check does not tell threads apart.
+            IntPtr thread = ThreadAffinity.GetCurrentThread();
+            // Restores only when the handle matches the one this thread saved, that is, after this
+            // thread has pinned itself; GetCurrentThread returns the same pseudo-handle on every thread.
             if (thread == m_oldThread)
             {
                 ThreadAffinity.SetThreadAffinityMask(thread, m_oldAffinity);
@@ -84,8 +86,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         static object s_syncLock = new Object();
         static bool s_resynchronizing = false;
         /// <summary>
-        /// Starts at 20 microseconds. It grows by 5 microseconds per attempt while no reference
-        /// exists yet, and shrinks to 3.5 times the best read time observed.
+        /// Starts at 20 microseconds. It grows by 5 microseconds per attempt after the fifth, and
+        /// shrinks to 3.5 times the best read time observed.
         /// </summary>
         static double s_readLoopTimeLimit = 20E-6;       // Initial value for max time to call DateTime.UtcNow if re-sync is tried
         static DateTime s_refDateTime = new DateTime(1950, 01, 01, 00, 00, 00);    // Date for UTC time that everything is based on
@@ -156,11 +158,13 @@ namespace Agilent.TMFramework.Lxi.Timing
             while (true)
             {
                 attempts++;
-                // After five failed attempts an existing reference is kept as it is. Before the
-                // first reference exists, the limit is loosened every attempt so that one is
-                // eventually accepted.
+                // After five failed attempts the limit is loosened, so a limit that has shrunk
+                // below the present read times is met again by a later resync; an existing
+                // reference is kept until then. Before the first reference exists, the limit is
+                // loosened every attempt so that one is eventually accepted.
                 if (attempts > 5)
                 {
+                    s_readLoopTimeLimit = s_readLoopTimeLimit + 5E-6;
                     // HighRes Count exist - try to use what exists so do not stop here
                     if (s_refDateTimeHighResCount > 0)
                     {
@@ -170,7 +174,6 @@ namespace Agilent.TMFramework.Lxi.Timing
                         Monitor.Exit(s_syncLock);
                         return;
                     }
-                    s_readLoopTimeLimit = s_readLoopTimeLimit + 5E-6;
                 }
                 // Perform cycles through constructing our new resynchronized clock entries
                 // including the high resolution count and associated DateTime.UtcNow of the
@@ -426,8 +429,9 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             errorFraction = (readLoopTimeLimit * 3 - refErrorNow) / ((System.Math.Abs(deltaHighResCount - deltaRefResecondsFromUTC) * 1E-7) / (deltaRefResecondsFromUTC * 1E-7));
             // With a 1E-5 s budget and a relative drift of 1E-6, this gives 10 s, which is 10000
-            // ms.
-            result = (int)(errorFraction * 1000);    // Just to be on safe side
+            // ms. A drift of zero divides by zero, and the infinity is held to the maximum before
+            // the cast.
+            result = (int)Math.Min(errorFraction * 1000, c_maxResyncIntervalMilliseconds);    // Just to be on safe side
 
             // Range limit the result to keep enough clock precision
 

@@ -5,20 +5,22 @@
  * one of the names .NET probes on Linux for "Kernel32.dll".
  *
  * Only the calling thread can be changed (pid 0 for sched_*affinity), and
- * masks cover the first 32 CPUs (bit i = CPU i). As on Windows, 0 means failure.
+ * masks cover the first 32 CPUs (bit i = CPU i). As on Windows, 0 means failure;
+ * handle and masks are pointer-sized, as HANDLE and DWORD_PTR are there.
  */
 #define _GNU_SOURCE
 #include <sched.h>
+#include <stdint.h>
 
 #define EXPORT __attribute__((visibility("default")))
 #define CURRENT_THREAD_PSEUDO_HANDLE (-2) /* Windows: (HANDLE)-2 */
 
-EXPORT int GetCurrentThread(void)
+EXPORT intptr_t GetCurrentThread(void)
 {
     return CURRENT_THREAD_PSEUDO_HANDLE;
 }
 
-EXPORT int SetThreadAffinityMask(int hThread, int dwThreadAffinityMask)
+EXPORT uintptr_t SetThreadAffinityMask(intptr_t hThread, uintptr_t dwThreadAffinityMask)
 {
     unsigned int mask = (unsigned int)dwThreadAffinityMask;
     unsigned int old = 0;
@@ -41,5 +43,5 @@ EXPORT int SetThreadAffinityMask(int hThread, int dwThreadAffinityMask)
     /* Fails with EINVAL when the mask selects no CPU the thread may use. */
     if (sched_setaffinity(0, sizeof newSet, &newSet) != 0)
         return 0;
-    return (int)old;
+    return old;
 }
