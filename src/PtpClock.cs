@@ -749,7 +749,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                 entry = (PtpClockHistory)m_clockHistory[(int)i];
 
                 // is this message out of the threshold?
-                if ((uint)Math.Abs(entry.CurrentData.OffsetFromMaster * 1e9) >= syncThresholdNanoSeconds)
+                if (Math.Abs(entry.CurrentData.OffsetFromMaster * 1e9) >= syncThresholdNanoSeconds)
                 {
                     // if we are here, then one of the sync data is out of the threshold
                     return ClockSyncStatus.Unsynchronized;
@@ -866,9 +866,14 @@ namespace Agilent.TMFramework.Lxi.Timing
             newClk.m_portData          = (PtpPortData)m_portData.Clone();
             newClk.m_currentData       = (PtpCurrentData)m_currentData.Clone();
             newClk.m_parentData        = (PtpParentData)m_parentData.Clone();
-            // The pending history, the UUID array and the protocol address are still shared with
-            // the original after this copy.
             newClk.m_timePropertiesData = (PtpTimePropertiesData)m_timePropertiesData.Clone();
+            // The UUID array and the protocol address are copied, and the copy starts a pending
+            // history of its own, so none of them is shared with the original.
+            newClk.m_clockUuid = (byte[])m_clockUuid.Clone();
+            newClk.m_pendingHistory = new PtpClockHistory();
+            newClk.m_protocolAddress = new PtpPortAddress();
+            newClk.m_protocolAddress.NetProtocol = m_protocolAddress.NetProtocol;
+            newClk.m_protocolAddress.ProtocolAddress = m_protocolAddress.ProtocolAddress;
             newClk.m_manufacturerIdentity = m_manufacturerIdentity;
             newClk.m_instrumentHostName = m_instrumentHostName;
             newClk.m_ipAddress = m_ipAddress;
