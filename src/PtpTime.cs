@@ -150,12 +150,12 @@ namespace Agilent.TMFramework.Lxi.Timing
                 double leapSeconds = TotalLeapSeconds(utc);
 
                 // Before 1972 the fitted leap total is fractional, so its fraction is added to the
-                // nanoseconds. The sum can reach or pass 1e9, and the NanoSeconds setter carries
-                // that into the seconds.
+                // nanoseconds. The sum can reach or pass 1e9; that whole second is already in the
+                // seconds method's result, so only the rest is kept.
                 extraNanoSeconds = leapSeconds - Math.Floor(leapSeconds);
             }
 
-            Int32 result = (Int32)(nanoSpan.Ticks * 100) + (Int32)(extraNanoSeconds * 1.0E+9);
+            Int32 result = ((Int32)(nanoSpan.Ticks * 100) + (Int32)(extraNanoSeconds * 1.0E+9)) % (Int32)s_nanoSecondsPerSecond;
 
             return result;
         }
@@ -321,11 +321,19 @@ namespace Agilent.TMFramework.Lxi.Timing
 
                 if (configuration != null)
                 {
-                    // When a config file exists, all three keys must be present. A missing key
-                    // makes Settings[...] return null, and .Value then throws.
-                    localClockTypeString = configuration.AppSettings.Settings[s_PtpLocalClockTypeKey].Value;
-                    localClockAssemblyString = configuration.AppSettings.Settings[s_PtpLocalClockAssemblyKey].Value;
-                    timeoutValue = int.Parse(configuration.AppSettings.Settings[s_PtpLocalClockAccuracyTimeoutKey].Value);
+                    // A key the config file leaves out keeps its default.
+                    if (configuration.AppSettings.Settings[s_PtpLocalClockTypeKey] != null)
+                    {
+                        localClockTypeString = configuration.AppSettings.Settings[s_PtpLocalClockTypeKey].Value;
+                    }
+                    if (configuration.AppSettings.Settings[s_PtpLocalClockAssemblyKey] != null)
+                    {
+                        localClockAssemblyString = configuration.AppSettings.Settings[s_PtpLocalClockAssemblyKey].Value;
+                    }
+                    if (configuration.AppSettings.Settings[s_PtpLocalClockAccuracyTimeoutKey] != null)
+                    {
+                        timeoutValue = int.Parse(configuration.AppSettings.Settings[s_PtpLocalClockAccuracyTimeoutKey].Value);
+                    }
                 }
 
                 // Create an instance of the default local
@@ -343,9 +351,6 @@ namespace Agilent.TMFramework.Lxi.Timing
                         s_localClock =
                             (IPtpLocalClock)(AppDomain.CurrentDomain.CreateInstanceAndUnwrap(
                             localClockAssemblyString, localClockTypeString));
-                        // The wait for accuracy runs only on the fallback path. A clock created on
-                        // the first path is used without waiting.
-                        s_localClock.WaitForAccuracy(timeoutValue);
                     }
                     catch (Exception ex)
                     {
@@ -355,6 +360,9 @@ namespace Agilent.TMFramework.Lxi.Timing
                             "Failed to create a local clock '{0}'.", localClockTypeString), exception);
                     }
                 }
+                // The clock is given the configured time to become accurate, whichever way it
+                // was created.
+                s_localClock.WaitForAccuracy(timeoutValue);
             }
 
             if (s_dayLeapSecondBoundaries == null)
@@ -469,6 +477,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                     if (registryKey != null)
                     {
                         dllDirectory = (string)registryKey.GetValue(s_baseDirKey);
+                        registryKey.Close();
                     }
 
                     if ((dllDirectory != null) && (dllDirectory != string.Empty))
@@ -752,9 +761,9 @@ namespace Agilent.TMFramework.Lxi.Timing
             NumberFormatInfo numberDecimalSeparator = null;
             numberDecimalSeparator = NumberFormatInfo.CurrentInfo;
 
-            int sixteenthNanoSeconds = 0;
+            UInt32 sixteenthNanoSeconds = 0;
             // A fraction of half a nanosecond or more rounds the nanoseconds up by one. At
-            // 999999999 this prints as ten digits.
+            // 999999999 that carries into the seconds.
             if (FractionalNanoSeconds > (ushort)Int16.MaxValue)
             {
                 sixteenthNanoSeconds = 1;
@@ -762,9 +771,9 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             result = string.Format(
                 "{0}{1}{2:D9}",
-                Seconds,
+                Seconds + (NanoSeconds + sixteenthNanoSeconds) / s_nanoSecondsPerSecond,
                 numberDecimalSeparator.NumberDecimalSeparator,
-                NanoSeconds + sixteenthNanoSeconds
+                (NanoSeconds + sixteenthNanoSeconds) % s_nanoSecondsPerSecond
                 );
 
             int offset = result.Length - 1;
