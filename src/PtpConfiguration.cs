@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace Agilent.TMFramework.Lxi.Timing
 {
@@ -12,11 +13,12 @@ namespace Agilent.TMFramework.Lxi.Timing
 	public class PtpConfiguration
 	{
 		/// <summary>
-		/// Lazy singleton without locking. Two threads calling at once could each create an
+		/// Lazy singleton, created under m_configLock, so two threads calling at once get the same
 		/// instance.
 		/// </summary>
 		private static Boolean m_initialized = false;
         private static PtpConfiguration m_config;
+        private static Object m_configLock = new Object();
 
         // Control the behavior of the underlying protocol implementation.
 
@@ -38,13 +40,15 @@ namespace Agilent.TMFramework.Lxi.Timing
 		/// <returns>A reference of type PtpConfiguration.</returns>
 		public static PtpConfiguration GetConfiguration()
 		{
+			Monitor.Enter(m_configLock);
 			if (!m_initialized)
 			{
-				m_initialized = true;
 				m_config = new PtpConfiguration();
+				m_initialized = true;
 			}
 
 			PtpConfiguration config =  m_config;
+			Monitor.Exit(m_configLock);
 			return config;
 		}
 

@@ -47,8 +47,8 @@ namespace Agilent.TMFramework.Lxi.Timing
 		}
 
 		/// <summary>
-		/// The finalizer passes false, and Dispose(false) does nothing. Resynchronization is never
-		/// stopped here, so callers must call Stop themselves.
+		/// The finalizer passes false, and Dispose(false) does nothing; Dispose stops the
+		/// resynchronization that the constructor started.
 		/// </summary>
 		~PtpLocalHighResolutionClock()
 		{
@@ -57,6 +57,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
 		private void ReleaseResources()
 		{
+			Stop();
 		}
 
 		/// <summary>

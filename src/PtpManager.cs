@@ -1197,19 +1197,21 @@ namespace Agilent.TMFramework.Lxi.Timing
             Delegate[] ptr = null;
             Delegate[] invocationList = null;
 
-            eventHandler = null;
+            // The delegate is read once, so a handler removed on another thread cannot leave it
+            // null between the test and the lock.
+            eventHandler = m_messageReceivedDelegate;
             eventMarshaller = null;
             eventTuple = null;
 
             Object[] eventState = null;
 
-            if (m_messageReceivedDelegate != null)
+            if (eventHandler != null)
             {
                 try
                 {
                     Monitor.Enter(m_messageReceivedMarshallerLock);
 
-                    ptr = m_messageReceivedDelegate.GetInvocationList();
+                    ptr = eventHandler.GetInvocationList();
                     invocationList = ptr;
                     for (i = 0; i < invocationList.Length; i++)
                     {
