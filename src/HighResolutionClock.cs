@@ -429,9 +429,9 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             errorFraction = (readLoopTimeLimit * 3 - refErrorNow) / ((System.Math.Abs(deltaHighResCount - deltaRefResecondsFromUTC) * 1E-7) / (deltaRefResecondsFromUTC * 1E-7));
             // With a 1E-5 s budget and a relative drift of 1E-6, this gives 10 s, which is 10000
-            // ms. A drift of zero divides by zero, and the infinity is held to the maximum before
-            // the cast.
-            result = (int)Math.Min(errorFraction * 1000, c_maxResyncIntervalMilliseconds);    // Just to be on safe side
+            // ms. A drift of zero divides by zero, and the infinity is held to int's range before
+            // the cast, so the range limit below takes the maximum.
+            result = (int)Math.Min(errorFraction * 1000, int.MaxValue);    // Just to be on safe side
 
             // Range limit the result to keep enough clock precision
 
