@@ -1,10 +1,9 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Agilent.TMFramework.Lxi.Timing
 {
 	/// <summary>
-	/// Contract for a local time source. The Boolean members are marshalled as one byte.
+	/// Contract for a local time source.
 	/// </summary>
 	public interface IPtpLocalClock
 	{
@@ -20,7 +19,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 
 		Boolean IsMaster
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get;
 		}
 
@@ -41,7 +39,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 
 		Boolean IsPtpClock
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get;
 		}
 
@@ -51,7 +48,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 
 		void Start();
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		Boolean WaitForAccuracy(Int32 timeoutMilliseconds);
 
 		void Stop();

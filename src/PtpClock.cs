@@ -220,7 +220,6 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         internal bool IsClock(string uuid)
         {
             // Compares against the port identity string, not the stored UUID bytes used by the
@@ -228,7 +227,6 @@ namespace Agilent.TMFramework.Lxi.Timing
             return uuid == m_portData.PortIdentity.ClockIdentity;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         internal bool IsClock(byte[] uuid)
         {
             bool isClock = true;
@@ -255,7 +253,6 @@ namespace Agilent.TMFramework.Lxi.Timing
             m_receivedClockData = ReceivedClockData.NothingReceived;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         internal bool UpdateCompleted()
         {
             // Complete only when every one of the six data flags is set; a missing or extra flag
@@ -348,12 +345,10 @@ namespace Agilent.TMFramework.Lxi.Timing
 
         internal bool ClockDiscovered
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return m_clockDiscovered;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 m_clockDiscovered = value;

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Agilent.TMFramework.Lxi.Timing {
 
@@ -62,7 +61,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// Read only property indicating 2 step PTP clock support.
 		/// </summary>
 		public bool TwoStepClock {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_twoStepClock);
 			}
@@ -135,7 +133,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// only be a slave and a value of False means this device can be master.
 		/// </summary>
 		public bool SlaveOnly {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_slaveOnly);
 			}

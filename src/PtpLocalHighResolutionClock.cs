@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Runtime.InteropServices;
 
 namespace Agilent.TMFramework.Lxi.Timing
 {
@@ -224,7 +223,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		/// Clean-up.
 		/// </summary>
 		/// <param name="disposing"></param>
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
 			{

@@ -1079,7 +1079,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// When the client program calls Dispose(), this function is called 
         /// </summary>
         /// <param name="disposing"></param>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Both branches only free the native manager. No managed object is touched, so the
             // path is also valid from the finalizer.

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Agilent.TMFramework.Lxi.Timing {
 
@@ -82,11 +81,9 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// A value of False means local statistics are being used.
 		/// </summary>
 		public bool UsableParentStats {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_parentStats);
 			}
-			[param: MarshalAs(UnmanagedType.U1)]
 			internal set {
 				m_parentStats = value;
 			}

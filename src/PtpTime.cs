@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Configuration;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace Agilent.TMFramework.Lxi.Timing
@@ -673,12 +672,10 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         public bool Leap59
         {
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 m_leap59 = value;
             }
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return m_leap59;
@@ -690,12 +687,10 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         public bool Leap61
         {
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 m_leap61 = value;
             }
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return m_leap61;

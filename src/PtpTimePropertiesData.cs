@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Agilent.TMFramework.Lxi.Timing {
 	/// <summary>
@@ -78,7 +77,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// A value of True means the field CurrentUtcOffset is valid.
 		/// </summary>
 		public bool CurrentUtcOffsetValid {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_currentUtcOffsetValid);
 			}
@@ -90,7 +88,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// UTC day contains 59 seconds.  Default is False.
 		/// </summary>
 		public bool Leap59 {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_leap59);
 			}
@@ -102,7 +99,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// UTC day contains 61 seconds.  Default is False.
 		/// </summary>
 		public bool Leap61 {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_leap61);
 			}
@@ -115,7 +111,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// reference.
 		/// </summary>
 		public bool TimeTraceable {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return m_timeTraceable;
 			}
@@ -127,7 +122,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// traceable to a primary reference.
 		/// </summary>
 		public bool FrequencyTraceable {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_frequencyTraceable);
 			}
@@ -140,7 +134,6 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// ClockOffset are computed from an arbitrary epoch.
 		/// </summary>
 		public bool PtpTimeScale {
-			[return: MarshalAs(UnmanagedType.U1)]
 			get {
 				return (m_ptpTimeScale);
 			}
