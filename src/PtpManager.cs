@@ -317,7 +317,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                 {
                     // Deletes the native object. The field is cleared right after so a second call
                     // does nothing.
-                    Module1.DeleteProtocolManager(protocolManager, 1u);
+                    NativeHelpers.DeleteProtocolManager(protocolManager, 1u);
                 }
                 m_protocolManager = null;
             }

@@ -11,7 +11,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 	/// Native protocol manager. It owns the PTP event (UDP 319) and general (UDP 320) sockets,
 	/// joined to the PTP multicast group on one adapter, sends management messages and hands
 	/// the sockets to the read thread. It lives in unmanaged memory, so the sockets are held
-	/// through GCHandles; Module1.DeleteProtocolManager closes them and frees it.
+	/// through GCHandles; NativeHelpers.DeleteProtocolManager closes them and frees it.
 	/// </summary>
 	internal unsafe struct PtpProtocolManager
 	{

@@ -105,7 +105,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 			IntPtr pString = Marshal.StringToHGlobalAnsi(@string);
 			p = (sbyte*)pString.ToPointer();
 
-			outstr = Module1.strncpy(outstr, p, (uint)len);
+			outstr = NativeHelpers.strncpy(outstr, p, (uint)len);
 
 			ptr = new IntPtr(p);
 			Marshal.FreeHGlobal(ptr);

@@ -3,7 +3,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 	/// <summary>
 	/// Native helper functions.
 	/// </summary>
-	internal static class Module1
+	internal static class NativeHelpers
 	{
 		/// <summary>
 		/// Closes the sockets of the protocol manager and, when bit 0 of flags is set, frees it.
