@@ -176,9 +176,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		public override string ToString()
 		{
-			StringBuilder sb = null;
-
-			sb = new StringBuilder("", 300);
+			StringBuilder sb = new StringBuilder("", 300);
 
 			sb.Append(base.ToString());
 			sb.AppendFormat("Seconds: {0}\r\n", m_originTimeStamp.Seconds);
@@ -195,8 +193,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 			sb.AppendFormat("GM Priority1: {0}\r\n", m_grandmasterPriority1);
 			sb.AppendFormat("GM Priority2: {0}\r\n", m_grandmasterPriority2);
 
-			string strrc = sb.ToString();
-			return strrc;
+			return sb.ToString();
 
 		}
 	}

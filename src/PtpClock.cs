@@ -376,9 +376,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         public override string ToString()
         {
-            StringBuilder description = null;
-
-            description = new StringBuilder("", 300);
+            StringBuilder description = new StringBuilder("", 300);
 
             description.AppendFormat("Clock Identity: {0}\r\n", m_defaultData.ClockIdentity);
             description.AppendFormat("Port ID: {0}\r\n", m_portData.PortIdentity.PortNumber);
@@ -471,8 +469,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
             description.AppendFormat("\r\n");
 
-            // ToString(0, Length) returns the whole buffer.
-            return description.ToString(0, description.Length);
+            return description.ToString();
         }
 
         /// <summary>

@@ -130,9 +130,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		/// <returns>The string.</returns>
 		public override string ToString()
 		{
-			StringBuilder sb = null;
-
-			sb = new StringBuilder("", 300);
+			StringBuilder sb = new StringBuilder("", 300);
 
 			// On a history built with the parameterless constructor, the time stamp and data set
 			// are never assigned here, so this must not run before both setters have been called.
@@ -150,8 +148,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
 			sb.AppendFormat("\r\n");
 
-			string strrc = sb.ToString();
-			return strrc;
+			return sb.ToString();
 		}
 
 		/// <summary>

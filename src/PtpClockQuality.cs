@@ -145,10 +145,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns></returns>
         public override string ToString()
         {
-            StringBuilder str = null;
-
             // The 300 is only initial capacity; longer text still grows the buffer.
-            str = new StringBuilder("", 300);
+            StringBuilder str = new StringBuilder("", 300);
             // Each field ends with CRLF, so the output is meant to be shown as multiple lines.
             str.AppendFormat("Clock Class: {0}\r\n", this.m_clockClass);
             str.AppendFormat("Clock Accuracy:   {0}\r\n", this.m_clockAccuracy);

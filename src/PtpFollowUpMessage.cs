@@ -57,16 +57,13 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		public override string ToString()
 		{
-			StringBuilder sb = null;
-
-			sb = new StringBuilder("", 300);
+			StringBuilder sb = new StringBuilder("", 300);
 
 			sb.Append(base.ToString());
 			sb.AppendFormat("Seconds: {0}\r\n", m_preciseOriginTimeStamp.Seconds);
 			sb.AppendFormat("NanoSeconds: {0}\r\n", m_preciseOriginTimeStamp.NanoSeconds);
 
-			string strrc = sb.ToString();
-			return strrc;
+			return sb.ToString();
 		}
 	}
 }

@@ -77,9 +77,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		public override string ToString()
 		{
-			StringBuilder sb = null;
-
-			sb = new StringBuilder("", 300);
+			StringBuilder sb = new StringBuilder("", 300);
 
 			// The base text already includes the header and management fields; only the error
 			// fields are appended here.
@@ -88,8 +86,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 			sb.AppendFormat("Management Error Id: {0}\r\n", m_managementErrorId);
 			sb.AppendFormat("Display Data: {0}\r\n", m_displayData);
 
-			string strrc = sb.ToString();
-			return strrc;
+			return sb.ToString();
 		}
 	}
 }

@@ -102,9 +102,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		public override string ToString()
 		{
-			StringBuilder sb = null;
-
-			sb = new StringBuilder("", 300);
+			StringBuilder sb = new StringBuilder("", 300);
 
 			// The base header text comes first, followed by the management-specific fields.
 			sb.Append(base.ToString());
@@ -116,8 +114,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 			sb.AppendFormat("Starting Boundary Hops: {0}\r\n", m_startingBoundaryHops);
 			sb.AppendFormat("Boundary Hops: {0}\r\n", m_boundaryHops);
 
-			string strrc = sb.ToString();
-			return strrc;
+			return sb.ToString();
 		}
 	}
 }

@@ -245,9 +245,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		///
 		public override string ToString()
 		{
-			StringBuilder sb = null;
-
-			sb = new StringBuilder("", 300);
+			StringBuilder sb = new StringBuilder("", 300);
 
 			// Only header fields are listed; subclasses append their own fields after this text.
 			sb.AppendFormat("MessageType: {0}\r\n", m_messageType);
@@ -261,8 +259,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 			sb.AppendFormat("Sequence Id: {0}\r\n", m_sequenceId);
 			sb.AppendFormat("Log Message Interval: {0}\r\n", m_logMeanMessageInterval);
 
-			string strrc = sb.ToString();
-			return strrc;
+			return sb.ToString();
 		}
 	}
 }

@@ -45,10 +45,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns></returns>
         public override string ToString()
         {
-            StringBuilder str = null;
-
             // The 300 characters are an initial capacity only.
-            str = new StringBuilder("", 300);
+            StringBuilder str = new StringBuilder("", 300);
             str.AppendFormat("Net Protocol: {0}\r\n", this.m_netProtocol);
             str.AppendFormat("Protocol Address:   {0}\r\n", this.m_protocolAddress);
             return str.ToString();

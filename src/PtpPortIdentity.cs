@@ -47,11 +47,9 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns></returns>
         public override string ToString()
         {
-            StringBuilder str = null;
-
             // The 300 characters are an initial capacity only; the text is two CRLF-terminated
             // lines.
-            str = new StringBuilder("", 300);
+            StringBuilder str = new StringBuilder("", 300);
             str.AppendFormat("ClockIdentity: {0}\r\n", this.m_clockIdentity);
             str.AppendFormat("Port Number:   {0}\r\n", this.m_portNumber);
             return str.ToString();

@@ -122,14 +122,13 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			int i;
 			byte b;
-			StringBuilder builder = null;
 
 			if (bufferLength == 0 || buffer == null)
 			{
 				return "";
 			}
 
-			builder = new StringBuilder();
+			StringBuilder builder = new StringBuilder();
 
 			for (i = 0; i < bufferLength; i++)
 			{
