@@ -835,23 +835,18 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>Clone of this object</returns>
         public virtual object Clone()
         {
-            PtpClock newClk = null;
-            PtpClockHistory clockHistoryObject = null;
-            object cloneResult;
-
             // The memberwise copy shares every reference field with this clock, so each mutable
             // member below must be replaced or the copy would share state with this clock.
-            newClk = (PtpClock)MemberwiseClone();
+            PtpClock newClk = (PtpClock)MemberwiseClone();
 
             // recalculate the reference fields manually
             newClk.m_clockHistory = new List<PtpClockHistory>();
             foreach (PtpClockHistory entry in m_clockHistory)
             {
-                clockHistoryObject = entry;
                 // Each history entry is cloned so that later changes to this clock's history
                 // objects do not show in the copy.
                 // Appended in order, so the copy stays newest first.
-                newClk.m_clockHistory.Add((PtpClockHistory)clockHistoryObject.Clone());
+                newClk.m_clockHistory.Add((PtpClockHistory)entry.Clone());
             }
 
             newClk.m_defaultData       = (PtpDefaultData)m_defaultData.Clone();
@@ -869,9 +864,8 @@ namespace Agilent.TMFramework.Lxi.Timing
             newClk.m_manufacturerIdentity = m_manufacturerIdentity;
             newClk.m_instrumentHostName = m_instrumentHostName;
             newClk.m_ipAddress = m_ipAddress;
-            cloneResult = newClk;
 
-            return cloneResult;
+            return newClk;
         }
 
         /// <summary>

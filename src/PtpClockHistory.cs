@@ -111,10 +111,9 @@ namespace Agilent.TMFramework.Lxi.Timing
 		/// <returns>A deep copy.</returns>
 		public virtual object Clone()
 		{
-			PtpClockHistory entry = null;
 			// MemberwiseClone copies the two completion flags as they stand, unlike the clone
 			// constructor, which clears them.
-			entry = (PtpClockHistory)MemberwiseClone();
+			PtpClockHistory entry = (PtpClockHistory)MemberwiseClone();
 
 			// deep copy
 			entry.m_currentDataSet = (PtpCurrentData)m_currentDataSet.Clone();

@@ -45,10 +45,8 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// </summary>
 		/// <returns>The copy.</returns>
 		public virtual object Clone() {
-			PtpCurrentData clone = null;
-
 			// A shallow copy, so it shares the protocol manager pointer.
-			clone = (PtpCurrentData)this.MemberwiseClone();
+			PtpCurrentData clone = (PtpCurrentData)this.MemberwiseClone();
 
 			return clone;
 		}

@@ -43,12 +43,7 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// </summary>
 		/// <returns>The copy.</returns>
 		public virtual object Clone() {
-			PtpDefaultData clone = null;
-
-			clone = (PtpDefaultData)this.MemberwiseClone();
-			// Strings are immutable, so this reassignment gives the same result as
-			// MemberwiseClone.
-			clone.m_clockIdentity = this.m_clockIdentity;
+			PtpDefaultData clone = (PtpDefaultData)this.MemberwiseClone();
 
 			return (clone);
 		}

@@ -48,15 +48,12 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// </summary>
 		/// <returns>The copy.</returns>
 		public virtual object Clone() {
-			PtpParentData clone = null;
-
-			clone = (PtpParentData)this.MemberwiseClone();
+			PtpParentData clone = (PtpParentData)this.MemberwiseClone();
 			// Clone gives the parent port identity a new object with the same clock identity and
 			// port number.
 			clone.m_parentPortIdentity = new PtpPortIdentity();
 			clone.m_parentPortIdentity.ClockIdentity = this.m_parentPortIdentity.ClockIdentity;
 			clone.m_parentPortIdentity.PortNumber = this.m_parentPortIdentity.PortNumber;
-			clone.m_grandmasterIdentity = this.m_grandmasterIdentity;
 
 			return (clone);
 		}

@@ -45,9 +45,7 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// </summary>
 		/// <returns>The copy.</returns>
 		public virtual object Clone() {
-			PtpPortData clone = null;
-
-			clone = (PtpPortData)this.MemberwiseClone();
+			PtpPortData clone = (PtpPortData)this.MemberwiseClone();
 
 			// Clone gives the port identity a new object, so the clone does not share the
 			// original's identity object.

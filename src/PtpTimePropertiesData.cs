@@ -41,11 +41,9 @@ namespace Agilent.TMFramework.Lxi.Timing {
 		/// </summary>
 		/// <returns>The copy.</returns>
 		public virtual object Clone() {
-			PtpTimePropertiesData clone = null;
-
 			// All fields here are values or enums, so a shallow copy is independent of the
 			// original.
-			clone = (PtpTimePropertiesData)this.MemberwiseClone();
+			PtpTimePropertiesData clone = (PtpTimePropertiesData)this.MemberwiseClone();
 
 			return (clone);
 		}
