@@ -70,9 +70,6 @@ namespace Agilent.TMFramework.Lxi.Timing
             Object sender;
             MessageReceivedEventHandler handler;
 
-            sender = null;
-            args = null;
-
             eventTuple = (Object[])state;
 
             handler = (MessageReceivedEventHandler)eventTuple[0];
@@ -90,8 +87,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             get
             {
-                PtpProtocolManager* ptpProtocolManager = m_protocolManager;
-                return ptpProtocolManager;
+                return m_protocolManager;
             }
             set
             {
@@ -105,11 +101,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         internal PtpClock FindClock(byte[] uuid)
         {
-            PtpClock clock = null;
-            foreach (PtpClock c in m_clocks)
+            foreach (PtpClock clock in m_clocks)
             {
-                clock = c;
-
                 if (clock.IsClock(uuid))
                 {
                     return clock;
@@ -129,11 +122,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>A reference of type PtpClock or null.</returns>
         public PtpClock FindClock(String address)
         {
-            PtpClock clock = null;
-            foreach (PtpClock c in Clocks)
+            foreach (PtpClock clock in Clocks)
             {
-                clock = c;
-
                 if (clock.InstrumentHostName == address)
                 {
                     return clock;
@@ -159,15 +149,12 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         internal unsafe PtpClock FindClock(byte* uuid)
         {
-            PtpClock clock = null;
             byte[] bUuid = new byte[8];
 
             Marshal.Copy(new IntPtr(uuid), bUuid, 0, 8);
 
-            foreach (PtpClock c in m_clocks)
+            foreach (PtpClock clock in m_clocks)
             {
-                clock = c;
-
                 if (clock.IsClock(bUuid))
                 {
                     return clock;
@@ -179,13 +166,11 @@ namespace Agilent.TMFramework.Lxi.Timing
 
         internal void ResetClockInformation()
         {
-            PtpClock clock = null;
             try
             {
                 Monitor.Enter(m_clocks);
-                foreach (PtpClock c in m_clocks)
+                foreach (PtpClock clock in m_clocks)
                 {
-                    clock = c;
                     clock.MarkUpdateNeeded();
                 }
             }
@@ -203,19 +188,15 @@ namespace Agilent.TMFramework.Lxi.Timing
         internal void CleanClockList()
         {
             bool done = false;
-            bool search = true;
-            PtpClock c = null;
 
             while (!done)
             {
                 done = true;
 
-                foreach (PtpClock clock in m_clocks)
+                foreach (PtpClock c in m_clocks)
                 {
-                    c = clock;
-
                     // Drops clocks that were not discovered.
-                    if (c.ClockDiscovered != search)
+                    if (!c.ClockDiscovered)
                     {
                         m_clocks.Remove(c);
                         done = false;
@@ -249,9 +230,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
         internal bool ClockHasBeenDiscovered()
         {
-            bool search = true;
             bool result;
-            PtpClock c = null;
 
             result = false;
 
@@ -259,10 +238,9 @@ namespace Agilent.TMFramework.Lxi.Timing
             {
                 Monitor.Enter(m_clocks);
 
-                foreach (PtpClock clock in m_clocks)
+                foreach (PtpClock c in m_clocks)
                 {
-                    c = clock;
-                    if (c.ClockDiscovered == search)
+                    if (c.ClockDiscovered)
                     {
                         result = true;
                         break;
@@ -283,17 +261,14 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         internal bool VerifyClockList()
         {
-            PtpClock c = null;
             bool result = true;
 
             try
             {
                 Monitor.Enter(m_clocks);
 
-                foreach (PtpClock clock in m_clocks)
+                foreach (PtpClock c in m_clocks)
                 {
-                    c = clock;
-
                     if (m_searchDomains.Contains(c.DefaultData.DomainNumber) && !c.UpdateCompleted())
                     {
                         result = false;
@@ -312,13 +287,9 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             if (m_protocolManager != null)
             {
-                PtpProtocolManager* protocolManager = m_protocolManager;
-                if (protocolManager != null)
-                {
-                    // Deletes the native object. The field is cleared right after so a second call
-                    // does nothing.
-                    NativeHelpers.DeleteProtocolManager(protocolManager, 1u);
-                }
+                // Deletes the native object. The field is cleared right after so a second call
+                // does nothing.
+                NativeHelpers.DeleteProtocolManager(m_protocolManager, 1u);
                 m_protocolManager = null;
             }
         }
@@ -622,9 +593,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             int i;
             bool exceptionOccurred = false;
-            PtpClock c = null;
             ApplicationException appEx = null;
-            ApplicationException e = null;
 
             SearchDomains.Clear();
 
@@ -639,18 +608,16 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
             catch (ApplicationException ex)
             {
-                e = ex;
                 exceptionOccurred = true;
-                appEx = e;
+                appEx = ex;
             }
 
             // Domains are added in clock order, so the list is sorted at the end. Duplicates are
             // dropped by AddSearchDomain.
             SearchDomains.Clear();
 
-            foreach (PtpClock cname in Clocks)
+            foreach (PtpClock c in Clocks)
             {
-                c = cname;
                 AddSearchDomain(c.DefaultData.DomainNumber);
             }
 
@@ -700,11 +667,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// time-out parameters, or there are no clocks for the indicated domain.</returns>
         public Boolean WaitForSynchronization(byte domain, UInt32 timeoutSeconds, UInt32 syncThresholdNanoSeconds, UInt32 syncThresholdCount)
         {
-            Boolean notThere = true;
             Boolean result;
             UInt32 sleepTime;
-            PtpClock clock = null;
-            List<PtpClock> clocks = null;
 
             result = true;
 
@@ -729,13 +693,12 @@ namespace Agilent.TMFramework.Lxi.Timing
             // timeoutSeconds is cast to int, so values above int.MaxValue wrap to a negative
             // duration and the first deadline check fails at once.
             TimeSpan duration = new TimeSpan(0, 0, (int)timeoutSeconds);
-            TimeSpan time = duration;
-            end = end.Add(time);
+            end = end.Add(duration);
 
             Boolean capture = m_captureClockHistory;
             m_captureClockHistory = true;
 
-            clocks = FindClocks(domain);
+            List<PtpClock> clocks = FindClocks(domain);
 
             if (clocks.Count == 0)
             {
@@ -753,10 +716,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                     break;
                 }
 
-                foreach (PtpClock cname in clocks)
+                foreach (PtpClock clock in clocks)
                 {
-                    clock = cname;
-
                     // IsSynchronized is evaluated twice per clock. Any status other than
                     // Synchronized keeps the loop going.
                     if (clock.IsSynchronized(syncThresholdNanoSeconds, syncThresholdCount) == ClockSyncStatus.Unsynchronized ||
@@ -770,8 +731,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                     }
                 }
 
-                // notThere is always true, so this exits once every clock is synchronized.
-                if (result == notThere)
+                // Exits once every clock is synchronized.
+                if (result)
                 {
                     break;
                 }
@@ -788,15 +749,10 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         internal List<PtpClock> FindClocks(byte domain)
         {
-            PtpClock clock = null;
-            List<PtpClock> clocks = null;
+            List<PtpClock> clocks = new List<PtpClock>();
 
-            clocks = new List<PtpClock>();
-
-            foreach (PtpClock c in m_clocks)
+            foreach (PtpClock clock in m_clocks)
             {
-                clock = c;
-
                 if (clock.DefaultData.DomainNumber == domain)
                 {
                     clocks.Add(clock);
@@ -826,11 +782,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>A reference of type PtpClock or null.</returns>
         public PtpClock FindMasterClock(byte domain)
         {
-            PtpClock clock = null;
-            foreach (PtpClock c in m_clocks)
+            foreach (PtpClock clock in m_clocks)
             {
-                clock = c;
-
                 if (clock.DefaultData.DomainNumber == domain && clock.PortData.PortState == PtpPortState.Master)
                 {
                     if (clock.IsClock(clock.ParentData.ParentPortIdentity.ClockIdentity))
@@ -854,15 +807,9 @@ namespace Agilent.TMFramework.Lxi.Timing
             byte[] macLong;
             IPAddressEX[] localServers;
             IPAddressEX addr;
-            Vxi11Discovery d = null;
+            Vxi11Discovery d;
             Int32 i;
             PtpClock c;
-
-            localServers = null;
-            addr = null;
-            macBytes = null;
-            macLong = null;
-            c = null;
 
             if (m_clocks.Count > 0)
             {
@@ -997,8 +944,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             get
             {
-                IPtpLocalClock clock = PtpTime.LocalClock;
-                return clock;
+                return PtpTime.LocalClock;
             }
         }
 
@@ -1027,8 +973,6 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <param name="adapterAddress">The address of the network adapter.</param>
         public PtpManager(String adapterAddress)
         {
-
-            Exception fail = null;
             try
             {
                 m_adapterAddress = adapterAddress;
@@ -1036,8 +980,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
             catch (Exception ex)
             {
-                fail = ex;
-                throw new ApplicationException("Error creating PtpManager.", fail);
+                throw new ApplicationException("Error creating PtpManager.", ex);
             }
         }
 
@@ -1046,8 +989,6 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         public PtpManager()
         {
-
-            Exception fail = null;
             try
             {
                 m_adapterAddress = String.Empty;
@@ -1055,8 +996,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             }
             catch (Exception ex)
             {
-                fail = ex;
-                throw new ApplicationException("Error creating PtpManager.", fail);
+                throw new ApplicationException("Error creating PtpManager.", ex);
             }
         }
 
@@ -1194,16 +1134,11 @@ namespace Agilent.TMFramework.Lxi.Timing
             Int32 i;
             MessageReceivedEventHandler eventHandler;
             AsyncOperation eventMarshaller;
-            Delegate[] ptr = null;
-            Delegate[] invocationList = null;
+            Delegate[] invocationList;
 
             // The delegate is read once, so a handler removed on another thread cannot leave it
             // null between the test and the lock.
             eventHandler = m_messageReceivedDelegate;
-            eventMarshaller = null;
-            eventTuple = null;
-
-            Object[] eventState = null;
 
             if (eventHandler != null)
             {
@@ -1211,8 +1146,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                 {
                     Monitor.Enter(m_messageReceivedMarshallerLock);
 
-                    ptr = eventHandler.GetInvocationList();
-                    invocationList = ptr;
+                    invocationList = eventHandler.GetInvocationList();
                     for (i = 0; i < invocationList.Length; i++)
                     {
                         eventHandler = ((MessageReceivedEventHandler)(invocationList[i]));
@@ -1226,8 +1160,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                                 eventTuple[0] = eventHandler;
                                 eventTuple[1] = sender;
                                 eventTuple[2] = args;
-                                eventState = eventTuple;
-                                eventMarshaller.Post(m_OnMessageReceivedDelegate, eventState);
+                                eventMarshaller.Post(m_OnMessageReceivedDelegate, eventTuple);
                             }
                         }
                     }
