@@ -114,17 +114,13 @@ namespace Agilent.TMFramework.Lxi.Timing
         private static UInt64 LxiSecondsFromDateTime(DateTime time)
         {
             DateTime utc = time.ToUniversalTime();
-            UInt64 result;
-
             TimeSpan span = utc - s_ptpEpoch;
             // Protocol seconds run ahead of UTC by the leap-second total. For example, 1 Jan 2000
             // is 946684800 UTC seconds, plus 32 gives 946684832.
             double utcSeconds = span.TotalSeconds + TotalLeapSeconds(utc);
             // The cast truncates. Before 1972 the fractional part of the leap total is lost here,
             // and the nanosecond method puts it back.
-            result = (UInt64)utcSeconds;
-
-            return result;
+            return (UInt64)utcSeconds;
         }
 
         /// <summary>
@@ -154,9 +150,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                 extraNanoSeconds = leapSeconds - Math.Floor(leapSeconds);
             }
 
-            Int32 result = ((Int32)(nanoSpan.Ticks * 100) + (Int32)(extraNanoSeconds * 1.0E+9)) % (Int32)s_nanoSecondsPerSecond;
-
-            return result;
+            return ((Int32)(nanoSpan.Ticks * 100) + (Int32)(extraNanoSeconds * 1.0E+9)) % (Int32)s_nanoSecondsPerSecond;
         }
 
         /// <summary>
@@ -171,7 +165,6 @@ namespace Agilent.TMFramework.Lxi.Timing
             {
                 InitializeSettings();
             }
-            double result;
             UInt64 seconds = lxiPtpTime.Seconds;
 
             // Below the first boundary, or when the table is empty, the linear fit is used
@@ -184,17 +177,14 @@ namespace Agilent.TMFramework.Lxi.Timing
                 {
                     if (s_ptpLeapSecondBoundaries[i] <= seconds)
                     {
-                        result = s_leapSecondTotals[i];
-                        return result;
+                        return s_leapSecondTotals[i];
                     }
                 }
             }
 
             // This is the linear fit used for early protocol seconds. For example, at 0 seconds it
             // gives 8.000082.
-            result = s_ptpScale * seconds + s_ptpOffset;
-
-            return result;
+            return s_ptpScale * seconds + s_ptpOffset;
         }
 
         /// <summary>
@@ -267,26 +257,11 @@ namespace Agilent.TMFramework.Lxi.Timing
             ArrayList array = null;
             Configuration configuration = null;
             string path = null;
-            Exception exception = null;
             string localClockTypeString = null;
             string localClockAssemblyString = null;
             string[] split;
             string[] keys;
-            string leapSecondString;
             KeyValueConfigurationCollection settings;
-            char[] seperator;
-            char[] splitSeperator;
-
-            localClockAssemblyString = null;
-            exception = null;
-            localClockTypeString = null;
-            array = null;
-            settings = null;
-            keys = null;
-            leapSecondString = null;
-            seperator = null;
-            split = null;
-            configuration = null;
 
             try
             {
@@ -298,9 +273,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                         ConfigurationManager.OpenExeConfiguration(path);
                 }
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                exception = exception1;
                 Debug.WriteLine(string.Format("Error opening PtpManager config: {0}", exception.Message));
                 configuration = null;
             }
@@ -351,10 +325,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                             (IPtpLocalClock)(AppDomain.CurrentDomain.CreateInstanceAndUnwrap(
                             localClockAssemblyString, localClockTypeString));
                     }
-                    catch (Exception ex)
+                    catch (Exception exception)
                     {
-                        exception = ex;
-
                         throw new ApplicationException(string.Format(
                             "Failed to create a local clock '{0}'.", localClockTypeString), exception);
                     }
@@ -420,11 +392,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
                 for (int i = 0; i < array.Count; i++)
                 {
-                    seperator = new char[1];
-                    seperator[0] = ',';
-                    splitSeperator = seperator;
-
-                    split = ((string)array[i]).Split(splitSeperator);
+                    split = ((string)array[i]).Split(',');
 
                     // A malformed entry leaves zeros at its index. A zero row can sit inside the
                     // sorted table and break the descending scan.
@@ -449,19 +417,10 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             get
             {
-                string dllDirectory = null;
-                string dllName = null;
-                string path = null;
-
-                dllDirectory = null;
-                dllName = null;
-                path = null;
+                string dllDirectory = string.Empty;
+                string dllName = Assembly.GetExecutingAssembly().GetName().Name;
+                string path = string.Empty;
                 RegistryKey registryKey = null;
-                Exception exception = null;
-
-                dllDirectory = string.Empty;
-                dllName = Assembly.GetExecutingAssembly().GetName().Name;
-                path = string.Empty;
 
                 try
                 {
@@ -507,9 +466,8 @@ namespace Agilent.TMFramework.Lxi.Timing
                         return path;
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    exception = exception1;
                     Debug.WriteLine(string.Format("Unable to get IOLS BaseDir: {0}", exception.Message));
                 }
                 // Any failure, or no config file being found, gives an empty string, which tells
@@ -618,8 +576,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                 // adds 2 seconds and keeps 500000000.
                 while (extraNanoseconds >= s_nanoSecondsPerSecond)
                 {
-                    UInt64 seconds = Seconds;
-                    Seconds = seconds + 1;
+                    Seconds = Seconds + 1;
                     extraNanoseconds = extraNanoseconds - s_nanoSecondsPerSecond;
                 }
 
@@ -725,9 +682,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             Int64 ptpTicks =
                 (Int64)Seconds * 10000000 + NanoSeconds / 100 - ticksFromUnixEpoch;
 
-            DateTime result = s_ptpEpoch.AddTicks(ptpTicks);
-
-            return result;
+            return s_ptpEpoch.AddTicks(ptpTicks);
         }
 
         /// <summary>
@@ -736,11 +691,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>A <see cref="DateTime"/> object.</returns>
         public DateTime ToLocalTime()
         {
-            DateTime result;
-
-            result = ToUtcTime().ToLocalTime();
-
-            return result;
+            return ToUtcTime().ToLocalTime();
         }
 
         /// <summary>
@@ -752,9 +703,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>The string representation of PtpTime.</returns>
         public override string ToString()
         {
-            string result = null;
-            NumberFormatInfo numberDecimalSeparator = null;
-            numberDecimalSeparator = NumberFormatInfo.CurrentInfo;
+            string result;
+            NumberFormatInfo numberFormat = NumberFormatInfo.CurrentInfo;
 
             UInt32 sixteenthNanoSeconds = 0;
             // A fraction of half a nanosecond or more rounds the nanoseconds up by one. At
@@ -767,7 +717,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             result = string.Format(
                 "{0}{1}{2:D9}",
                 Seconds + (NanoSeconds + sixteenthNanoSeconds) / s_nanoSecondsPerSecond,
-                numberDecimalSeparator.NumberDecimalSeparator,
+                numberFormat.NumberDecimalSeparator,
                 (NanoSeconds + sixteenthNanoSeconds) % s_nanoSecondsPerSecond
                 );
 
@@ -783,7 +733,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             result = result.Substring(0, offset + 1);
 
             // A whole second keeps one zero, so the output reads "1243287462.0".
-            if (result.EndsWith(numberDecimalSeparator.NumberDecimalSeparator))
+            if (result.EndsWith(numberFormat.NumberDecimalSeparator))
             {
                 result = string.Format("{0}0", result);
             }
@@ -799,8 +749,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>A string of local time: as HH:mm:ss.FFFFFFF</returns>
         public string ToLocalTimeString()
         {
-            NumberFormatInfo numberFormat = null;
-            numberFormat = NumberFormatInfo.CurrentInfo;
+            NumberFormatInfo numberFormat = NumberFormatInfo.CurrentInfo;
 
             return ToLocalTime().ToString(string.Format(@"HH:mm:ss'{0}'FFFFFFF",
                 numberFormat.NumberDecimalSeparator));
@@ -842,13 +791,13 @@ namespace Agilent.TMFramework.Lxi.Timing
             while (fractionalNanoSeconds + FractionalNanoSeconds > ushort.MaxValue)
             {
                 nanoSeconds = nanoSeconds + 1;
-                fractionalNanoSeconds = fractionalNanoSeconds - (0xffff + 1);
+                fractionalNanoSeconds = fractionalNanoSeconds - (ushort.MaxValue + 1);
             }
 
             while (fractionalNanoSeconds + FractionalNanoSeconds < 0)
             {
                 nanoSeconds = nanoSeconds - 1;
-                fractionalNanoSeconds = fractionalNanoSeconds + (0xffff + 1);
+                fractionalNanoSeconds = fractionalNanoSeconds + (ushort.MaxValue + 1);
             }
 
             FractionalNanoSeconds = (ushort)(FractionalNanoSeconds + fractionalNanoSeconds);
@@ -943,8 +892,6 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// <returns>The PtpTime representation for the DateTime.</returns>
         public static PtpTime FromUtcTime(DateTime time)
         {
-            PtpTime result = null;
-
             DateTime utc = time.ToUniversalTime();
 
             // Calculate min limit
@@ -959,9 +906,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             Int32 lxiNanoSeconds = LxiNanoSecondsFromDateTime(utc);
 
-            result = new PtpTime(lxiSeconds, (UInt32)lxiNanoSeconds, (short)TotalLeapSeconds(utc));
-
-            return result;
+            return new PtpTime(lxiSeconds, (UInt32)lxiNanoSeconds, (short)TotalLeapSeconds(utc));
         }
 
         /// <summary>
@@ -972,8 +917,7 @@ namespace Agilent.TMFramework.Lxi.Timing
         public static PtpTime FromLocalTime(DateTime time)
         {
             // FromUtcTime already calls ToUniversalTime, so a local time is converted there.
-            PtpTime result = FromUtcTime(time);
-            return result;
+            return FromUtcTime(time);
         }
         #endregion
     }
