@@ -32,10 +32,6 @@ namespace Agilent.TMFramework.Lxi.Timing
         [ThreadStatic]
         private static IntPtr m_oldThread;
 
-        static ThreadAffinity()
-        {
-        }
-
         /// <summary>
         /// Pins the calling thread to the first CPU so that successive counter reads come from the
         /// same processor's counter.
@@ -333,8 +329,7 @@ namespace Agilent.TMFramework.Lxi.Timing
                 // Round to nearest time-value
                 double valN = (inSeconds * 1.0E+7) + 0.5;  // 10,000,000 count/sec
 
-                long val1 = (long)valN;
-                diffTicks = val1;
+                diffTicks = (long)valN;
             }
 
             return diffTicks;

@@ -78,7 +78,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             // start with an empty clock history
             m_clockHistory = new List<PtpClockHistory>();
-            m_clockHistory.Clear();
 
             // The "<Unknown>" marker is tested by ToString and FriendlyName to tell that no value
             // has been received.
@@ -257,9 +256,8 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             // Complete only when every one of the six data flags is set; a missing or extra flag
             // makes this false.
-            bool updateCompleted = (m_receivedClockData == (ReceivedClockData.PortDataReceived | ReceivedClockData.ParentDataReceived | ReceivedClockData.TimeDataReceived |
+            return (m_receivedClockData == (ReceivedClockData.PortDataReceived | ReceivedClockData.ParentDataReceived | ReceivedClockData.TimeDataReceived |
                                                  ReceivedClockData.CurrentDataReceived | ReceivedClockData.DefaultDataReceived | ReceivedClockData.ClockDescriptionReceived));
-            return updateCompleted;
         }
 
         internal void UpdateClockHistory(PtpCurrentData dataset)
@@ -281,8 +279,6 @@ namespace Agilent.TMFramework.Lxi.Timing
                 // add it to the clock history queue
                 AddHistoryObjectToQueue(m_pendingHistory);
             }
-            return;
-
         }
 
         internal void UpdateClockHistory(PtpSyncMessage syncMessage)
@@ -694,10 +690,6 @@ namespace Agilent.TMFramework.Lxi.Timing
         {
             uint i;
 
-            PtpClockHistory entry = null;
-
-            i = 0;
-
             // adjust syncThresholdCount if it is too small
             if (syncThresholdCount == 0)
             {
@@ -712,12 +704,12 @@ namespace Agilent.TMFramework.Lxi.Timing
 
             // Casting to uint truncates a fractional interval, so a negative log interval (for
             // example -1, 0.5 s) gives 0 and the allowed span is the slack alone.
-            uint sync_interval = (uint)Math.Pow(2.0, PortData.LogMeanSyncInterval);
+            uint syncInterval = (uint)Math.Pow(2.0, PortData.LogMeanSyncInterval);
             double fudgeFactor = syncThresholdCount * 0.25 + 1;
             // With a log sync interval of 0 (1 s) and a count of 4, the slack is 4*0.25+1 = 2, so
             // up to 6 s may separate the newest and the fourth-newest entry before the window is
             // treated as having gaps.
-            uint expectedSeconds = sync_interval * syncThresholdCount + (uint)fudgeFactor;
+            uint expectedSeconds = syncInterval * syncThresholdCount + (uint)fudgeFactor;
             ulong lastTime, firstTime, timeDelta;
 
             lastTime = m_clockHistory[0].TimeStamp.Seconds;
@@ -738,7 +730,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             // make sure all the messages are within the given threshold
             for (i = 0; i < syncThresholdCount; i++)
             {
-                entry = (PtpClockHistory)m_clockHistory[(int)i];
+                PtpClockHistory entry = m_clockHistory[(int)i];
 
                 // is this message out of the threshold?
                 if (Math.Abs(entry.CurrentData.OffsetFromMaster * 1e9) >= syncThresholdNanoSeconds)
@@ -781,33 +773,32 @@ namespace Agilent.TMFramework.Lxi.Timing
         public virtual int CompareTo(object obj)
         {
             int ret = 0;
-            int clk1Index = 0, clk2Index = 0;
-            PtpClock thisClk = null;
+            int otherUuidSum = 0, thisUuidSum = 0;
 
             // Any object that is not exactly a PtpClock, including a derived type, compares as
             // equal; a null argument throws here.
             if (obj.GetType() == typeof(PtpClock))
             {
-                thisClk = obj as PtpClock;
+                PtpClock otherClk = obj as PtpClock;
 
-                if (thisClk.PortData.PortState == PortData.PortState)
+                if (otherClk.PortData.PortState == PortData.PortState)
                 {
                     // UUID is also the PortIdentity and eliminates the need to compare Port IDs.
                     for (int i = 0; i < 8; i++)
                     {
                         // The eight bytes are summed, so different identities with equal byte sums
                         // compare as equal.
-                        clk1Index += thisClk.m_clockUuid[i];
-                        clk2Index += m_clockUuid[i];
+                        otherUuidSum += otherClk.m_clockUuid[i];
+                        thisUuidSum += m_clockUuid[i];
                     }
 
                     // This clock's sum is compared against the other clock's, so a larger sum on
                     // this clock orders it after the other.
-                    if (clk2Index < clk1Index)
+                    if (thisUuidSum < otherUuidSum)
                     {
                         ret = -1;
                     }
-                    else if (clk2Index.Equals(clk1Index))
+                    else if (thisUuidSum.Equals(otherUuidSum))
                     {
                         ret = 0;
                     }
@@ -816,11 +807,11 @@ namespace Agilent.TMFramework.Lxi.Timing
                         ret = 1;
                     }
                 }
-                else if (thisClk.PortData.PortState == PtpPortState.Master)
+                else if (otherClk.PortData.PortState == PtpPortState.Master)
                 {
                     ret = 1;
                 }
-                else if (thisClk.PortData.PortState == PtpPortState.Slave)
+                else if (otherClk.PortData.PortState == PtpPortState.Slave)
                 {
                     ret = -1;
                 }

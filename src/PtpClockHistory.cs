@@ -101,8 +101,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			// The history is ready only once both a data set and a time stamp have arrived since
 			// the last Reset.
-			bool complete = (m_currentDataSetComplete == true) && (m_timeStampComplete == true);
-			return complete;
+			return (m_currentDataSetComplete == true) && (m_timeStampComplete == true);
 		}
 
 		/// <summary>

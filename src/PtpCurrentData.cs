@@ -1,5 +1,4 @@
 using System;
-using Agilent.TMFramework.Lxi.Timing;
 
 namespace Agilent.TMFramework.Lxi.Timing {
 	/// <summary>

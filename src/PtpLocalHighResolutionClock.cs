@@ -88,8 +88,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			get
 			{
-				Boolean result = false;
-				return result;
+				return false;
 			}
 			
 		}
@@ -112,8 +111,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			get
 			{
-				PtpClockAccuracy accuracy = m_accuracy;
-				return accuracy;
+				return m_accuracy;
 			}
 		}
 
@@ -124,8 +122,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			get
 			{
-				UInt16 variance = m_variance;
-				return variance;
+				return m_variance;
 			}
 		}
 		
@@ -136,8 +133,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			get
 			{
-				Boolean result = false;
-				return result;
+				return false;
 			}
 		}
 
@@ -163,11 +159,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 		{
 			// Time comes from HighResolutionClock, which is a process-wide clock and not per
 			// instance.
-			PtpTime time = null;
-
-			time = PtpTime.FromUtcTime(HighResolutionClock.UtcNow);
-
-			return time;
+			return PtpTime.FromUtcTime(HighResolutionClock.UtcNow);
 		}
 
 		/// <summary>

@@ -16,39 +16,15 @@ namespace Agilent.TMFramework.Lxi.Timing
 		/// </summary>
 		internal static unsafe String PtpUuidToString(byte* clockId)
 		{
-			byte first;
-			byte second;
-			byte third;
-			byte fourth;
-			byte fifth;
-			byte sixth;
-			byte seventh;
-			byte eighth;
-			String value;
-
-			first = (byte)clockId[0];
-			second = (byte)clockId[1];
-			third = (byte)clockId[2];
-
-			fourth = (byte)clockId[3];
-
-			fifth = (byte)clockId[4];
-			sixth = (byte)clockId[5];
-
-			seventh = (byte)clockId[6];
-			eighth = (byte)clockId[7];
-
-			value = String.Format("{0}-{1}-{2}-{3}-{4}-{5}-{6}-{7}",
-				first.ToString("X2"),
-				second.ToString("X2"),
-				third.ToString("X2"),
-				fourth.ToString("X2"),
-				fifth.ToString("X2"),
-				sixth.ToString("X2"),
-				seventh.ToString("X2"),
-				eighth.ToString("X2"));
-
-			return value;
+			return String.Format("{0}-{1}-{2}-{3}-{4}-{5}-{6}-{7}",
+				clockId[0].ToString("X2"),
+				clockId[1].ToString("X2"),
+				clockId[2].ToString("X2"),
+				clockId[3].ToString("X2"),
+				clockId[4].ToString("X2"),
+				clockId[5].ToString("X2"),
+				clockId[6].ToString("X2"),
+				clockId[7].ToString("X2"));
 		}
 
         /// <summary>
@@ -57,15 +33,9 @@ namespace Agilent.TMFramework.Lxi.Timing
         /// </summary>
         internal static unsafe String OctetToString(byte* buffer, int bufferLength)
         {
-            byte[] byteBuffer = null;
+            byte[] byteBuffer;
             char[] chars;
-            Encoding encoder = null;
-            char[] strip = null;
-            chars = null;
-            String value;
-
-            String longString;
-            longString = null;
+            Encoding encoder;
 
             if (bufferLength == 0)
             {
@@ -77,17 +47,9 @@ namespace Agilent.TMFramework.Lxi.Timing
             Marshal.Copy(new IntPtr(buffer), byteBuffer, 0, bufferLength);
 
             encoder = Encoding.ASCII;
-            chars = new char[encoder.GetCharCount(byteBuffer)];
             chars = encoder.GetChars(byteBuffer);
 
-            longString = new String(chars);
-
-            strip = new char[1];
-            strip[0] = ((Char)0);
-
-            value = longString.TrimEnd(strip);
-
-            return value;
+            return new String(chars).TrimEnd((Char)0);
         }
 
 		/// <summary>
@@ -97,7 +59,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		internal static unsafe void StringToChar(String @string, sbyte* outstr, int len)
 		{
 			sbyte* p;
-			IntPtr ptr;
 
 			if (len == 0)
 				return;
@@ -105,12 +66,9 @@ namespace Agilent.TMFramework.Lxi.Timing
 			IntPtr pString = Marshal.StringToHGlobalAnsi(@string);
 			p = (sbyte*)pString.ToPointer();
 
-			outstr = NativeHelpers.strncpy(outstr, p, (uint)len);
+			NativeHelpers.strncpy(outstr, p, (uint)len);
 
-			ptr = new IntPtr(p);
-			Marshal.FreeHGlobal(ptr);
-
-			return;
+			Marshal.FreeHGlobal(pString);
 		}
 
 		/// <summary>
@@ -132,7 +90,7 @@ namespace Agilent.TMFramework.Lxi.Timing
 
 			for (i = 0; i < bufferLength; i++)
 			{
-				b = (byte)buffer[i];
+				b = buffer[i];
 
 				builder.Append(b.ToString("X2"));
 
