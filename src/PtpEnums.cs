@@ -2,8 +2,6 @@ using System;
 
 namespace Agilent.TMFramework.Lxi.Timing
 {
-	#region Destructured signed enum.
-
 	/// <summary>
 	/// Bit flags, so a clock may combine several types.
 	/// </summary>
@@ -18,10 +16,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		ManagementNode = (int)0x0010,
 	}
 
-	#endregion
-	
-	#region Destructured unsigned enum.
-
 	/// <summary>
 	/// Enumeration of delay mechanisms supported by ptp.
 	/// </summary>
@@ -35,10 +29,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		EndToEnd = 1,
 		DISABLED = 254,
 	}
-
-	#endregion
-	
-	#region Destructured signed enum.
 
 	/// <summary>
 	/// Indicates the directionality of the ptp synchronization, as governed by the
@@ -58,10 +48,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		InsufficientInformation = 2,
 	}
 
-	#endregion
-	
-	#region Destructured unsigned enum.
-
 	/// <summary>
 	/// PTP time source.
 	/// </summary>
@@ -76,10 +62,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		Other = (int)0x90,
 		InternalOscillator = (int)0xA0,
 	}
-
-	#endregion
-	
-	#region Destructured unsigned enum.
 
 	/// <summary>
 	/// Values match the PTPv2 message type field and must not be renumbered.
@@ -127,10 +109,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		PortDataReceived = 0x0020,
 	}
 
-	#endregion
-	
-	#region Destructured unsigned enum.
-
 	/// <summary>
 	/// Defines the set of network protocols supported by PTP.
 	/// </summary>
@@ -162,10 +140,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		PtpProfiNet = 0x0006,
 	}
 
-	#endregion
-	
-	#region Destructured signed enum.
-
 	/// <summary>
 	/// Enumeration of PTPv2 port state.
 	/// </summary>
@@ -182,10 +156,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		Uncalibrated = 8,
 		Slave = 9,
 	}
-
-	#endregion
-	
-	#region Destructured unsigned enum.
 
 	/// <summary>
 	/// Ptp management id.
@@ -253,10 +223,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		SetPriority2 = PtpManagementId.Priority2,
 	}
 
-	#endregion
-	
-	#region Destructured signed enum.
-
 	/// <summary>
 	/// Enumeration of error management id.
 	/// </summary>
@@ -273,10 +239,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		NoSuchId = 2,
 		ResponseTooBig = 1,
 	}
-
-	#endregion
-	
-	#region Destructured flags enum.
 
 	/// <summary>
 	/// Ptp message flags.
@@ -299,10 +261,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		FrequencyTraceable = (int)0x2000,
 		PtpTimescale = (int)0x0800,
 	}
-
-	#endregion
-	
-	#region Destructured unsigned enum.
 
 	/// <summary>
 	/// Enumaration of accuracy associated with ptp clock resolution.
@@ -334,10 +292,6 @@ namespace Agilent.TMFramework.Lxi.Timing
 		Unknown = (int)0xFE,
 	}
 
-	#endregion
-	
-	#region Destructured unsigned enum.
-
 	/// <summary>
 	/// PTP TLV types.
 	/// </summary>
@@ -362,6 +316,4 @@ namespace Agilent.TMFramework.Lxi.Timing
 		SecurityAssociationUpdate = (int)0x2002,
 		CumulativeFrequencyScaleFactorOffset = (int)0x2003,
 	}
-
-	#endregion
 }
