@@ -118,9 +118,7 @@ namespace Agilent.TMFramework.Lxi.Timing
             long hiResBefore1 = 0;
             long hiResBefore2 = 0;
             long hiResAfter = 0;
-            int resyncInterval;
             int attempts = 0;
-            double readLoopTime = 0;
             double accuracyError = 0;
             long freq = 0;
 
