@@ -13,8 +13,8 @@ namespace Agilent.TMFramework.Lxi.Timing
 	public class PtpConfiguration
 	{
 		/// <summary>
-		/// Lazy singleton, created under m_configLock, so two threads calling at once get the same
-		/// instance.
+		/// Lazy singleton, created or replaced by a test only under m_configLock, so two threads
+		/// calling at once get the same instance.
 		/// </summary>
 		private static Boolean m_initialized = false;
         private static PtpConfiguration m_config;
@@ -103,8 +103,10 @@ namespace Agilent.TMFramework.Lxi.Timing
 		/// <param name="config">Reference to a PtpConfiguration object.</param>
 		protected static void SetTestConfig(PtpConfiguration config)
 		{
+			Monitor.Enter(m_configLock);
 			m_config = config;
 			m_initialized = true;
+			Monitor.Exit(m_configLock);
 		}
 	}
 }
